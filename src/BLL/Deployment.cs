@@ -1,0 +1,68 @@
+using Galdezo.Rest.Annotations;
+using System;
+using System.Threading.Tasks;
+using Galdezo.Agent.Config;
+using Galdezo.API.Server.V2.Agent;
+using Galdezo.Deploy;
+using Galdezo.Rest;
+using System.Collections.Generic;
+using Task = Galdezo.Rest.Task;
+
+namespace Galdezo.Agent.BLL {
+    public class Deployment : Entity<Guid>
+    {
+        private readonly RefreshDeploymentResponse data;
+        private bool enabled;
+
+        [RestProperty]
+        public override Guid ID => data.packageId;
+
+        [RestProperty]
+        public string Name => data.name;
+
+        [RestProperty]
+        public PackageStage Stage => data.stage;
+
+        [RestProperty]
+        public string Description => data.description;
+
+        [RestProperty]
+        public bool Enabled
+        {
+            get { return enabled; }
+            set { enabled = value; }
+        }
+
+        internal Deployment(RefreshDeploymentResponse data)
+        {
+            this.data = data;
+        }
+
+        protected override IEnumerable<IRestAnnotation> GetAnnotations(RestRequestContext request)
+        {
+            if (request.Metadata == ODataMetadataLevel.Full)
+            {
+                return new[]
+                {
+                    new RestBooleanAnnotation("Galdezo.Computed.Restart", false),
+                    new RestBooleanAnnotation("Galdezo.Computed.Command", false)
+                };
+            }
+
+            return new IRestAnnotation[0];
+        }
+
+        internal bool apply( ZoneContext context ) {
+            return context.registry.snapshots.Get(ID, Stage)?.IsApplied(context) ?? false;
+
+        }
+
+        [RestOperation( Type = RestOperationKind.Action )]
+        public Task Install( RestRequestContext request, Dictionary<string, string> variables = null, bool resume = false){
+            ZoneContext context = (request.Session as ZoneContext);
+            if (Configuration.Deployment.Context == DeploymentContext.Agent) context = context.registry.context;
+            return new Task(context.registry.deployments.DeploymentStart( context, ID, Stage, resume));
+        }
+
+    }
+}

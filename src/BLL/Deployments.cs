@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using Galdezo.Agent.TaskHandlers;
+using Galdezo.API.Server.V2.Agent;
+using Galdezo.Logger;
+using Galdezo.Rest;
+using System.Net;
+using Galdezo.Deploy;
+
+namespace Galdezo.Agent.BLL
+{
+    public class Deployments : EntityCollection<Guid, Deployment>
+    {
+        private Galdezo.Agent.TaskHandlers.DeploymentStart runningStartTask;
+
+        internal DeploymentStart current
+        {
+            get { return running; }
+            private set { running = value; }
+        }
+
+        private DeploymentStart running;
+        private readonly Dictionary<Guid, Deployment> deployments = new Dictionary<Guid, Deployment>();
+        private readonly object syncRoot = new object();
+
+        internal Deployments() {
+        }
+
+        internal DeploymentStart DeploymentStart( ZoneContext context, Guid deploymentId, PackageStage stage, bool resume = false ) {
+            lock (syncRoot) {
+                if (runningStartTask != null && !runningStartTask.IsCompleted) 
+                    throw new RestException(HttpStatusCode.BadRequest, "Deploment", "Cannot start deployment since this agent is already running a deployment");
+
+                runningStartTask = new DeploymentStart(context, deploymentId, stage, null, resume);
+                runningStartTask.Enqueue(false, false);
+                
+                return runningStartTask;
+            }
+        }
+
+        private static void Refresh( ZoneContext context )
+        {
+            try {
+                context.registry.Refresh( context, RefreshFlags.Deployments | RefreshFlags.Forced, 5000, false );
+            }
+            catch (Exception ex)
+            {
+                LogManager.Write(LogLevel.Warning, "Updating local deployment snapshot", ex);
+                throw;
+            }
+        }
+
+        public override Deployment Get( ZoneContext context, Guid id) {
+            Refresh(context);
+
+            lock (syncRoot)
+            {
+                Deployment deployment;
+                if (deployments.TryGetValue(id, out deployment)) return deployment;
+            }
+            
+            return null;
+        }
+
+        public override IEnumerable<Deployment> List( ZoneContext context) {
+            Refresh(context);
+
+            lock (syncRoot) {
+                foreach (var deployment in deployments)
+                {
+                    deployment.Value.Enabled = !deployment.Value.apply(context);
+                    yield return deployment.Value;
+                }
+            }
+        }
+
+        internal void UpdateSnapshot( List<RefreshDeploymentResponse> cached ) {
+            lock (syncRoot) {
+                deployments.Clear();
+                foreach (var snapshot in cached) {
+                    deployments[snapshot.packageId] = new Deployment( snapshot );
+                }
+            }
+        }
+    }
+}

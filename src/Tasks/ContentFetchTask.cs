@@ -1,0 +1,83 @@
+using Galdezo.API.Common;
+using Galdezo.API.Server;
+using Galdezo.Config;
+using Galdezo.Deploy;
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+
+namespace Galdezo.Agent.Tasks
+{
+    public class ContentFetchTask : TaskHandler
+    {
+        private Galdezo.Deploy.Content content;
+        private Galdezo.Deploy.ContentType fetchType;
+        internal Galdezo.Deploy.ContentType FetchType { get => fetchType; private set => fetchType = value; }
+
+        internal ContentFetchTask(al context, Galdezo.Deploy.Content content, Galdezo.Deploy.ContentType fetchType) : base(context, null)
+        {
+            this.FetchType = fetchType;
+            this.content = content;
+        }
+
+        private async Task CopyAsync(Stream source, Stream destination)
+        {
+            byte[] buffer = new byte[81920];
+            int count;
+            while ((count = await source.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(continueOnCapturedContext: false)) != 0)
+            {
+                await destination.WriteAsync(buffer, 0, count).ConfigureAwait(continueOnCapturedContext: false);
+                progress.Increase(count);
+            }
+            progress.Complete();
+        }
+
+        internal override void __naa52cd823b66ae2f51565341()
+        {
+            if (!uf.ve.vc.ck(content, FetchType))
+            {
+                string name = null;
+                long length = 0L;
+                Stream stream = (FetchType != 0) ? Galdezo.API.Server.Content.Get(uf, content.contentId, ref name, ref length) : Galdezo.API.Server.Content.Action(uf, content.contentId, ref name, ref length);
+                using (stream)
+                {
+                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 62686), new object[3]
+                    {
+                        content.contentId,
+                        content.size,
+                        content.hash
+                    });
+                    progress.Total = ((content.size != -1 && content.size != 0L) ? content.size : ((length != 0L) ? length : 1L));
+                    using (FileStream fileStream = uf.ve.vc.cj(content.contentId, FetchType, true))
+                    {
+                        if (content.hash != null && Configuration.Content.Hash)
+                        {
+                            SHA256 sha = SHA256.Create();
+                            using (CryptoStream cryptoStream = new CryptoStream(fileStream, sha, CryptoStreamMode.Write))
+                            {
+                                CopyAsync(stream, cryptoStream).Wait();
+                                cryptoStream.FlushFinalBlock();
+                            }
+                            string hash = BitConverter.ToString(sha.Hash).Replace(bl.sh("", 60370), "");
+                            if (!string.Equals(hash, content.hash, StringComparison.OrdinalIgnoreCase))
+                            {
+                                throw new InvalidDataException(string.Format(bl.sh("", 60181), content.contentId, hash, content.hash));
+                            }
+                        }
+                        else
+                        {
+                            CopyAsync(stream, fileStream).Wait();
+                        }
+                    }
+                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 63454), new object[3]
+                    {
+                        content.contentId,
+                        content.size,
+                        content.hash
+                    });
+                }
+            }
+        }
+    }
+}
