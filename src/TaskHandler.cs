@@ -1,5 +1,5 @@
 using System;
-using Galdezo.API.Server.V2;
+using Galdezo.API.Common;
 using Galdezo.Deploy;
 using Galdezo.Logger;
 using Galdezo.Rest;
@@ -57,6 +57,18 @@ namespace Galdezo.Agent
 		internal void Wait()
 		{
 			this.task.Wait();
+		}
+
+		/// <summary>Tracks the task where the agent keeps its tasks and starts it; waits for it, and throws its error, if asked.</summary>
+		internal void Enqueue(bool wait, bool rethrow)
+		{
+			BLL.Tasks.Add(this);
+			Begin();
+			if (!wait)
+				return;
+			Wait();
+			if (rethrow && this.exception != null)
+				throw this.exception;
 		}
 
 		internal static void WaitAll(System.Collections.Generic.ICollection<TaskHandler> list)

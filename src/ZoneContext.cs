@@ -145,11 +145,11 @@ namespace Galdezo.Agent
 					if(refresher != null)
 						this.taskHandlers.Remove(refresher);
 
-					refresher = new AgentRefresh(this, refreshType, waitTime, skipWait) { force = force };
+					refresher = new AgentRefresh(this, refreshType, waitTime, skipWait) { Force = force };
 
 					// Add notification event listeners
 					if (notify != EventType.None)
-						refresher.notifiers.Add(notify);
+						refresher.Events.Add(notify);
 
 					// Add to handler list if we intend a later update.
 					if (refreshType != ZoneRefreshType.Zero)
@@ -159,30 +159,30 @@ namespace Galdezo.Agent
 					}
 
 					// Begin refreshing!
-					TaskHandle.Add(refresher, false, false);
+					refresher.Enqueue(false, false);
 				}
 				else if (notify != EventType.None)
 				{
 					LogManager.Write(LogLevel.Notice, "Refresher already active, adding notification.");
 
-					lock (refresher.notifiers)
+					lock (refresher.Events)
 					{
-						if (!refresher.Notified)
+						if (!refresher.Completed)
 						{
 							LogManager.Write(LogLevel.Notice, "Adding notification to pending refresher.");
 
 							if (force)
-								refresher.force = true;
+								refresher.Force = true;
 
-							refresher.notifiers.Add(notify);
+							refresher.Events.Add(notify);
 
 							LogManager.Write(LogLevel.Notice, "Notification added to pending refresher.");
 						}
 						else if (force)
 						{
-							refresher = new AgentRefresh(this, ZoneRefreshType.Zero, waitTime, false) { force = true };
-							refresher.notifiers.Add(notify);
-							TaskHandle.Add(refresher, false, false);
+							refresher = new AgentRefresh(this, ZoneRefreshType.Zero, waitTime, false) { Force = true };
+							refresher.Events.Add(notify);
+							refresher.Enqueue(false, false);
 						}
 						else
 						{

@@ -29,10 +29,10 @@ namespace Galdezo.Agent.TaskHandlers
 			AllowFallback = allowFallback;
 		}
 
-		internal override void __n50a0f223bb57b1cd177bbcc7()
+		internal override void Handle()
 		{
-			var client = aht;
-			var zone = client.aix;
+			var client = Context;
+			var zone = client.Zone;
 
 			try
 			{
@@ -42,7 +42,7 @@ namespace Galdezo.Agent.TaskHandlers
 
 					if (!AllowFallback && (RefreshType == ZoneRefreshType.PongAndStatusRefresh || RefreshType == ZoneRefreshType.PongAndIntroduce))
 					{
-						zone.pe(client, RefreshFlags.Verify);
+						zone.Verify(client, RefreshFlags.Verify);
 					}
 					else
 					{
@@ -53,14 +53,14 @@ namespace Galdezo.Agent.TaskHandlers
 						}
 						try
 						{
-							zone.pi(client, flags, Sequence, AllowFallback);
+							zone.Refresh(client, flags, Sequence, AllowFallback);
 						}
 						catch (Exception ex)
 						{
 							if (AllowFallback == true)
 							{
 								LogManager.Write(LogLevel.Debug, "Failed to send refresh to zone manager, possible no internet, trying local", ex);
-								zone.pe(client, RefreshFlags.Verify);
+								zone.Verify(client, RefreshFlags.Verify);
 							}
 							else
 							{
@@ -89,7 +89,7 @@ namespace Galdezo.Agent.TaskHandlers
 				{
 					foreach (var i in Events)
 					{
-						client.aiy.hb(i, Force, true);
+						client.Rest.Notify(i, Force, true);
 					}
 					Completed = true;
 				}

@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Galdezo.Agent.Config;
+using Galdezo.API.Server.V2.Agent;
+using Galdezo.Logger;
+using Newtonsoft.Json;
+
+namespace Galdezo.Agent
+{
+	/// <summary>
+	/// A context's view of its zone: what the agent knows of the zone, and the refresh that asks
+	/// the zone for it. The zone's last answer is kept on this device for the local verify.
+	/// </summary>
+	internal class Zone
+	{
+		private readonly ZoneContext context;
+
+		internal ZoneContext SystemContext { get { return this.context.AgentContext.Context; } }
+		internal Guid ID { get { return this.context.AgentContext.ZoneID; } }
+		internal Uri Uri { get { return this.context.AgentContext.Uri; } }
+		internal DateTime ContactedAt { get { return this.context.AgentContext.ContactedAt; } }
+
+		private string StatePath
+		{
+			get
+			{
+				Guid key = new Guid(MD5.HashData(Encoding.UTF8.GetBytes(this.Uri.AbsoluteUri)));
+				return Path.Combine(Configuration.DataPath, "Zones", key + ".json");
+			}
+		}
+
+		internal Zone(ZoneContext context)
+		{
+			this.context = context;
+		}
+
+		/// <summary>Asks the zone for what the flags name, keeps the answer and the time of contact.</summary>
+		internal void Refresh(ZoneContext context, RefreshFlags flags, int timeout, bool allowFallback)
+		{
+			RefreshResponse answer = AgentAPI.Refresh(context, flags, timeout);
+			Apply(context, answer);
+
+			AgentContext agent = context.AgentContext;
+			agent.ContactedAt = DateTime.UtcNow;
+			if (agent.FirstUpdateCheck == DateTime.MinValue)
+				agent.FirstUpdateCheck = agent.ContactedAt;
+
+			Directory.CreateDirectory(Path.GetDirectoryName(this.StatePath));
+			RefreshResponse kept = File.Exists(this.StatePath) ? JsonConvert.DeserializeObject<RefreshResponse>(File.ReadAllText(this.StatePath)) : new RefreshResponse();
+			kept.zoneId = answer.zoneId;
+			kept.contexts = answer.contexts ?? kept.contexts;
+			File.WriteAllText(this.StatePath, JsonConvert.SerializeObject(kept));
+		}
+
+		/// <summary>Applies the zone's last answer kept on this device, without contacting the zone.</summary>
+		internal void Verify(ZoneContext context, RefreshFlags flags)
+		{
+			if (!File.Exists(this.StatePath))
+			{
+				LogManager.Write(LogLevel.Warning, "No local state of zone {0} to verify", this.Uri);
+				return;
+			}
+			Apply(context, JsonConvert.DeserializeObject<RefreshResponse>(File.ReadAllText(this.StatePath)));
+		}
+
+		private static void Apply(ZoneContext context, RefreshResponse answer)
+		{
+			context.AgentContext.ZoneID = answer.zoneId;
+			if (answer.contexts != null)
+				context.BLLContext.Update(answer.contexts.Select(c => new BLL.Context(c.contextId, c.name, c.primary)));
+		}
+	}
+}
