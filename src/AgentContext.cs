@@ -1,5 +1,9 @@
 using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using Galdezo.Agent.Config;
+using Galdezo.Cache;
 
 namespace Galdezo.Agent
 {
@@ -19,10 +23,18 @@ namespace Galdezo.Agent
 		internal Guid ZoneID { get; set; }
 		internal DateTime ContactedAt { get; set; } = DateTime.MinValue;
 
+		/// <summary>The name the zone's files on this device go by.</summary>
+		internal Guid Key { get; }
+		internal BLL.Deployments Deployments { get; } = new BLL.Deployments();
+		internal PackageCache Packages { get; } = new PackageCache();
+		internal Contents Contents { get; }
+
 		internal AgentContext(Uri uri, bool owner)
 		{
 			this.Uri = uri;
 			this.Owner = owner;
+			this.Key = new Guid(MD5.HashData(Encoding.UTF8.GetBytes(uri.AbsoluteUri)));
+			this.Contents = new Contents(Path.Combine(Configuration.CachePath, this.Key.ToString()));
 			this.Config = Configuration.Zone;
 			this.Active = true;
 			this.Context = new BLL.EnvironmentContextToken(this);

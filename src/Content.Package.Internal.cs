@@ -11,6 +11,7 @@ using Galdezo.Logger;
 using Galdezo.API.Common;
 using Galdezo.API.Server;
 using Galdezo.Deploy;
+using Content = Galdezo.Deploy.Content;
 
 namespace Galdezo.Agent
 {
@@ -151,11 +152,11 @@ namespace Galdezo.Agent
 			this.uninstall = package.uninstall != null && package.uninstall.actions.Count != 0 ? new ActionSet( package.uninstall, ActionSetType.UNINSTALL )  : null;
 		}
 
-		internal bool Filter(OperationContext context)
+		internal bool Filter(ZoneContext context)
 		{
 			if (this.filters == null)
 				return false;
-			return !this.filters.Match(context, context.variableSet);
+			return !this.filters.Match(context, context.Variables);
 		}
 
 		internal static object ParseData(Type type, string data)
@@ -182,7 +183,7 @@ namespace Galdezo.Agent
 			}
 		}
 
-		internal bool GetState(OperationContext context, ActionSetFrequency frequency, ActionSetType type, out Guid? continueAt)
+		internal bool GetState(ZoneContext context, ActionSetFrequency frequency, ActionSetType type, out Guid? continueAt)
 		{
 			continueAt = null;
 			if (frequency == ActionSetFrequency.NEVER)
@@ -194,7 +195,7 @@ namespace Galdezo.Agent
 
 			Agent.AgentPackageStateEntry entry = Agent.packageStates.FirstOrDefault(
 				JsonQuery.And(
-					JsonQuery.Contains("[{}].zoneId", context.agent.zoneId, null),
+					JsonQuery.Contains("[{}].zoneId", context.Zone.ID, null),
 					JsonQuery.Equal("[{}].identity", scopeUser),
 					JsonQuery.Equal("[{}].packageId", this.packageId),
 					JsonQuery.Equal("[{}].version", this.version)
@@ -224,7 +225,7 @@ namespace Galdezo.Agent
 			return false;
 		}
 
-		internal bool IsInstalled(OperationContext context)
+		internal bool IsInstalled(ZoneContext context)
 		{
 			var install = this.install;
 			if( install == null )
@@ -236,7 +237,7 @@ namespace Galdezo.Agent
 			return true;
 		}
 
-		internal void ResetState(OperationContext context, ActionSetFrequency frequency, ActionSetType type)
+		internal void ResetState(ZoneContext context, ActionSetFrequency frequency, ActionSetType type)
 		{
 			string identity = frequency == ActionSetFrequency.USER && context.User != null ? context.User.UserName : null;
 			if (type == ActionSetType.INSTALL && identity == null)
@@ -246,13 +247,13 @@ namespace Galdezo.Agent
 					{
 						packageId  = this.packageId,
 						version    = this.version,
-						zoneId     = context.agent.zoneId,
+						zoneId     = context.Zone.ID,
 						identity   = identity,
 						continueAt = null,
 						type       = ActionSetType.DISTRIBUTE
 					},
 					JsonQuery.And(
-						JsonQuery.Contains("[{}].zoneId", context.agent.zoneId, null),
+						JsonQuery.Contains("[{}].zoneId", context.Zone.ID, null),
 						JsonQuery.Equal("[{}].identity", identity),
 						JsonQuery.Equal("[{}].packageId", this.packageId)
 					)
@@ -263,14 +264,14 @@ namespace Galdezo.Agent
 			if (identity != null || type == ActionSetType.DISTRIBUTE)
 				Agent.packageStates.Remove(
 					JsonQuery.And(
-						JsonQuery.Contains("[{}].zoneId", context.agent.zoneId, null),
+						JsonQuery.Contains("[{}].zoneId", context.Zone.ID, null),
 						JsonQuery.Equal("[{}].packageId", this.packageId),
 						JsonQuery.Equal("[{}].identity", identity)
 					)
 				);
 		}
 
-		internal void UpdateState(OperationContext context, ActionSetFrequency frequency, ActionSetType type, Guid? continueAt)
+		internal void UpdateState(ZoneContext context, ActionSetFrequency frequency, ActionSetType type, Guid? continueAt)
 		{
 			string identity = frequency == ActionSetFrequency.USER && context.User != null ? context.User.UserName : null;
 			if (type == ActionSetType.UNINSTALL)
@@ -278,7 +279,7 @@ namespace Galdezo.Agent
 				if (continueAt == null)
 					Agent.packageStates.Remove(
 						JsonQuery.And(
-							JsonQuery.Contains("[{}].zoneId", context.agent.zoneId, null),
+							JsonQuery.Contains("[{}].zoneId", context.Zone.ID, null),
 							JsonQuery.Equal("[{}].packageId", this.packageId),
 							JsonQuery.Contains("[{}].identity", identity, null)
 						)
@@ -297,20 +298,20 @@ namespace Galdezo.Agent
 				{
 					packageId = this.packageId,
 					version = this.version,
-					zoneId = context.agent.zoneId,
+					zoneId = context.Zone.ID,
 					identity = identity,
 					continueAt = continueAt,
 					type = type
 				},
 				JsonQuery.And(
-					JsonQuery.Contains("[{}].zoneId", context.agent.zoneId, null),
+					JsonQuery.Contains("[{}].zoneId", context.Zone.ID, null),
 					JsonQuery.Equal("[{}].identity", identity),
 					JsonQuery.Equal("[{}].packageId", this.packageId)
 				)
 			);
 		}
 
-		internal void Distribute(OperationContext context, Progress progress, VariableSet variables, bool force)
+		internal void Distribute(ZoneContext context, Progress progress, VariableSet variables, bool force)
 		{
 			ICollection<Content> contents = this.Content();
 			if (this.distribute == null && contents.Count == 0)
@@ -328,7 +329,7 @@ namespace Galdezo.Agent
 
 			lock (this.GetLock(""))
 			{
-				var vars = variables != null ? new VariableSet(context.variableSet, variables) : context.variableSet;
+				var vars = variables != null ? new VariableSet(context.Variables, variables) : context.Variables;
 				try
 				{
 					if (contents.Count > 0)
@@ -339,7 +340,7 @@ namespace Galdezo.Agent
 						var contentProgress = new Progress(contents.Count, progress);
 						foreach (var content in contents)
 						{
-							context.agent.contentClient.Content(context, content, ContentType.FILE, contentProgress);
+							new Tasks.ContentFetchTask(context, content, ContentType.FILE).Enqueue(true, true);
 							contentProgress.Increment();
 						}
 						if (this.distribute != null)
@@ -354,16 +355,16 @@ namespace Galdezo.Agent
 					var exception = e as FaultException;
 					if (exception != null && exception.Code == FaultCode.CLIENT_ABORTED)
 						throw;
-					context.eventSender.Send(EventMessageType.PackageDistributeFailed, e.ToString(), new Guid[] { this.ID });
+					context.Zone.Send(EventMessageType.PackageDistributeFailed, e.ToString(), new Guid[] { this.ID });
 					throw new FaultException(FaultCode.CLIENT_PACKAGE_DISTRIBUTE, e.Message);
 				}
 			}
-			context.eventSender.Send(EventMessageType.PackageDistributeSuccess, null, new Guid[] { this.ID });
+			context.Zone.Send(EventMessageType.PackageDistributeSuccess, null, new Guid[] { this.ID });
 
 			LogManager.Write(LogLevel.Info, "Distribution of package {0} ({1}:{2}) completed.", new object[] { this.Name, this.packageId, this.version });
 		}
 
-		internal void Install(OperationContext context, Progress progress, VariableSet variables, bool force)
+		internal void Install(ZoneContext context, Progress progress, VariableSet variables, bool force)
 		{
 			this.Distribute(context, progress, variables, force);
 			progress.Increment();
@@ -385,7 +386,7 @@ namespace Galdezo.Agent
 				Monitor.Enter(syncLock);
 			try
 			{
-				var vars = variables != null ? new VariableSet(context.variableSet, variables) : context.variableSet;
+				var vars = variables != null ? new VariableSet(context.Variables, variables) : context.Variables;
 				try
 				{
 					this.install.Execute(this, context, progress, vars, force);
@@ -395,7 +396,7 @@ namespace Galdezo.Agent
 					var exception = e as FaultException;
 					if (exception != null && exception.Code == FaultCode.CLIENT_ABORTED)
 						throw;
-					context.eventSender.Send(EventMessageType.PackageInstallFailed, e.ToString(), new Guid[] { this.ID });
+					context.Zone.Send(EventMessageType.PackageInstallFailed, e.ToString(), new Guid[] { this.ID });
 					throw new FaultException(FaultCode.CLIENT_PACKAGE_EXECUTE, e.Message);
 				}
 			}
@@ -404,12 +405,12 @@ namespace Galdezo.Agent
 				if (syncLock != null)
 					Monitor.Exit(syncLock);
 			}
-			context.eventSender.Send(EventMessageType.PackageInstallSuccess, null, new Guid[] { this.ID });
+			context.Zone.Send(EventMessageType.PackageInstallSuccess, null, new Guid[] { this.ID });
 
 			LogManager.Write(LogLevel.Info, "Installation of package {0} ({1}:{2}) completed.", new object[] { this.Name, this.packageId, this.version });
 		}
 
-		internal void Launch(OperationContext context, Progress progress, VariableSet variables, bool force)
+		internal void Launch(ZoneContext context, Progress progress, VariableSet variables, bool force)
 		{
 			this.Install(context, progress, variables, force);
 			progress.Increment();
@@ -431,7 +432,7 @@ namespace Galdezo.Agent
 				Monitor.Enter(syncLock);
 			try
 			{
-				var vars = variables != null ? new VariableSet(context.variableSet, variables) : context.variableSet;
+				var vars = variables != null ? new VariableSet(context.Variables, variables) : context.Variables;
 				try
 				{
 					this.launch.Execute(this, context, progress, vars, force);
@@ -441,7 +442,7 @@ namespace Galdezo.Agent
 					var exception = e as FaultException;
 					if (exception != null && exception.Code == FaultCode.CLIENT_ABORTED)
 						throw;
-					context.eventSender.Send(EventMessageType.PackageLaunchFailed, e.ToString(), new Guid[] { this.ID });
+					context.Zone.Send(EventMessageType.PackageLaunchFailed, e.ToString(), new Guid[] { this.ID });
 					throw new FaultException(FaultCode.CLIENT_PACKAGE_LAUNCH, e.Message);
 				}
 			}
@@ -450,12 +451,12 @@ namespace Galdezo.Agent
 				if (syncLock != null)
 					Monitor.Exit(syncLock);
 			}
-			context.eventSender.Send(EventMessageType.PackageLaunchSuccess, null, new Guid[] { this.ID });
+			context.Zone.Send(EventMessageType.PackageLaunchSuccess, null, new Guid[] { this.ID });
 
 			LogManager.Write(LogLevel.Info, "Launch of package {0} ({1}:{2}) completed.", new object[] { this.Name, this.packageId, this.version });
 		}
 
-		internal void Uninstall(OperationContext context, Progress progress, VariableSet variables)
+		internal void Uninstall(ZoneContext context, Progress progress, VariableSet variables)
 		{
 			if (this.install == null)
 			{
@@ -483,7 +484,7 @@ namespace Galdezo.Agent
 				Monitor.Enter(syncLock);
 			try
 			{
-				var vars = variables != null ? new VariableSet(context.variableSet, variables) : context.variableSet;
+				var vars = variables != null ? new VariableSet(context.Variables, variables) : context.Variables;
 				try
 				{
 					this.uninstall.Execute(this, context, progress, vars, false);
@@ -493,7 +494,7 @@ namespace Galdezo.Agent
 					var exception = e as FaultException;
 					if (exception != null && exception.Code == FaultCode.CLIENT_ABORTED)
 						throw;
-					context.eventSender.Send(EventMessageType.PackageUninstallFailed, e.ToString(), new Guid[] { this.ID });
+					context.Zone.Send(EventMessageType.PackageUninstallFailed, e.ToString(), new Guid[] { this.ID });
 					throw new FaultException(FaultCode.CLIENT_PACKAGE_LAUNCH, e.Message);
 				}
 			}
@@ -502,7 +503,7 @@ namespace Galdezo.Agent
 				if (syncLock != null)
 					Monitor.Exit(syncLock);
 			}
-			context.eventSender.Send(EventMessageType.PackageUninstallSuccess, null, new Guid[] { this.ID });
+			context.Zone.Send(EventMessageType.PackageUninstallSuccess, null, new Guid[] { this.ID });
 
 			LogManager.Write(LogLevel.Info, "Uninstallation of package {0} ({1}:{2}) completed.", new object[] { this.Name, this.packageId, this.version });
 		}

@@ -5,14 +5,21 @@ using Galdezo.API.Server.V2.Common;
 using FilterT = Galdezo.Deploy.Filter;
 using Galdezo.Agent.BLL;
 using Galdezo.Deploy;
-using Galdezo.Json;
+using Galdezo.JSON;
 using Galdezo.Logger;
 
 namespace Galdezo.Agent
 {
+	using Common = Galdezo.API.Server.V2.Common;
+
 	[JsonObject(MemberSerialization = MemberSerialization.Fields)]
 	internal class Filter : FilterT
 	{
+		static Filter()
+		{
+			FilterHandlers.Register(typeof(Filter).Assembly);
+		}
+
 		internal Filter() { }
 
 		internal Filter(Common.Filter filter)
@@ -60,7 +67,7 @@ namespace Galdezo.Agent
 				FilterHandler fh = FilterHandlers.Get(this);
 				bool result = false;
 
-				object d = Package.ResolveData(fh.DataType, data);
+				object d = Package.ParseData(fh.DataType, data);
 
 				if (fh.Context == FilterContext.Package && context.User != null)
 				{

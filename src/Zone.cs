@@ -1,10 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using Galdezo.Agent.Config;
+using Galdezo.API.Common;
 using Galdezo.API.Server.V2.Agent;
+using Galdezo.Cache;
 using Galdezo.Logger;
 using Newtonsoft.Json;
 
@@ -22,14 +22,13 @@ namespace Galdezo.Agent
 		internal Guid ID { get { return this.context.AgentContext.ZoneID; } }
 		internal Uri Uri { get { return this.context.AgentContext.Uri; } }
 		internal DateTime ContactedAt { get { return this.context.AgentContext.ContactedAt; } }
+		internal BLL.Deployments Deployments { get { return this.context.AgentContext.Deployments; } }
+		internal PackageCache Packages { get { return this.context.AgentContext.Packages; } }
+		internal Contents Contents { get { return this.context.AgentContext.Contents; } }
 
 		private string StatePath
 		{
-			get
-			{
-				Guid key = new Guid(MD5.HashData(Encoding.UTF8.GetBytes(this.Uri.AbsoluteUri)));
-				return Path.Combine(Configuration.DataPath, "Zones", key + ".json");
-			}
+			get { return Path.Combine(Configuration.DataPath, "Zones", this.context.AgentContext.Key + ".json"); }
 		}
 
 		internal Zone(ZoneContext context)
@@ -52,6 +51,7 @@ namespace Galdezo.Agent
 			RefreshResponse kept = File.Exists(this.StatePath) ? JsonConvert.DeserializeObject<RefreshResponse>(File.ReadAllText(this.StatePath)) : new RefreshResponse();
 			kept.zoneId = answer.zoneId;
 			kept.contexts = answer.contexts ?? kept.contexts;
+			kept.deployments = answer.deployments ?? kept.deployments;
 			File.WriteAllText(this.StatePath, JsonConvert.SerializeObject(kept));
 		}
 
@@ -71,6 +71,14 @@ namespace Galdezo.Agent
 			context.AgentContext.ZoneID = answer.zoneId;
 			if (answer.contexts != null)
 				context.BLLContext.Update(answer.contexts.Select(c => new BLL.Context(c.contextId, c.name, c.primary)));
+			if (answer.deployments != null)
+				context.AgentContext.Deployments.UpdateSnapshot(answer.deployments);
+		}
+
+		/// <summary>Sends an event of the agent to the zone.</summary>
+		internal void Send(EventMessageType type, string message, Guid[] ids)
+		{
+			AgentAPI.Event(this.context, type, message, ids);
 		}
 	}
 }

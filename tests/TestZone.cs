@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Galdezo.Agent.Config;
+using Newtonsoft.Json;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -28,6 +29,24 @@ namespace Galdezo.Agent.Tests
 			Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(this.Folder, file)));
 			File.WriteAllText(Path.Combine(this.Folder, file), text);
 		}
+
+		/// <summary>A package whose install action runs the command with one content file, "setup.txt" holding "setup".</summary>
+		internal void Package(Guid packageId, string command, object filters = null, string hash = null, string frequency = "DEVICE")
+		{
+			this.Write("content/7/setup.txt", "setup");
+			var content = new { contentId = 7, name = "setup", filename = "setup.txt", size = 5, hash };
+			var install = new { frequency, actions = new[] { new { actionId = Guid.NewGuid(), name = "run", command, contents = new[] { content } } } };
+			this.Write("packages/" + packageId + ".json", JsonConvert.SerializeObject(new { packageId, name = "Office", versionId = Guid.NewGuid(), type = "Deployment", filters, install }));
+		}
+
+		/// <summary>The zone's answer to a refresh, with one location and the given deployments.</summary>
+		internal void Answer(Guid zoneId, Guid location, params Guid[] deployments)
+		{
+			var contexts = new[] { new { contextId = location, name = "Office", primary = true } };
+			this.Write("zone.json", JsonConvert.SerializeObject(new { zoneId, contexts, deployments = Array.ConvertAll(deployments, d => new { packageId = d, name = "Deployment " + d, stage = "Production" }) }));
+		}
+
+		internal string Events { get { string path = Path.Combine(this.Folder, "events.log"); return File.Exists(path) ? File.ReadAllText(path) : ""; } }
 
 		public void Dispose()
 		{

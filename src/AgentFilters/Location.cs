@@ -16,10 +16,10 @@ namespace Galdezo.Agent.AgentFilters
         {
             if ( data.primary )
             {
-                if ( ( context as Galdezo.Agent.TaskHandlers.ZoneContext ).Contexts.Primary != null )
+                if ( ( context as Galdezo.Agent.ZoneContext ).BLLContext.Primary != null )
                 {
                     Galdezo.Agent.BLL.Context
-                    primary = ( context as Galdezo.Agent.TaskHandlers.ZoneContext ).Contexts.Primary;
+                    primary = ( context as Galdezo.Agent.ZoneContext ).BLLContext.Primary;
                     if ( primary == null )
                     {
                         return null;
@@ -27,13 +27,13 @@ namespace Galdezo.Agent.AgentFilters
                     return primary.ID.ToString();
                 }
 
-                if ( ( context as Galdezo.Agent.TaskHandlers.ZoneContext ).Zone.SystemContext.Contexts.Primary == null )
+                if ( ( context as Galdezo.Agent.ZoneContext ).Zone.SystemContext.BLLContext.Primary == null )
                 {
                     return StringTable.Get( "", 58787);
                 }
 
                 Galdezo.Agent.BLL.Context
-                systemPrimary = ( context as Galdezo.Agent.TaskHandlers.ZoneContext ).Zone.SystemContext.Contexts.Primary;
+                systemPrimary = ( context as Galdezo.Agent.ZoneContext ).Zone.SystemContext.BLLContext.Primary;
                 if ( systemPrimary == null )
                 {
                     return null;
@@ -44,11 +44,11 @@ namespace Galdezo.Agent.AgentFilters
             System.Collections.Generic.List<string>
             list = new System.Collections.Generic.List<string>( 4 );
 
-            foreach ( Galdezo.Agent.BLL.Context item in ( context as Galdezo.Agent.TaskHandlers.ZoneContext ).Contexts.List( context as Galdezo.Agent.TaskHandlers.ZoneContext ) )
+            foreach ( Galdezo.Agent.BLL.Context item in ( context as Galdezo.Agent.ZoneContext ).BLLContext.List( context as Galdezo.Agent.ZoneContext ) )
                 list.Add( item.ID.ToString() );
 
             foreach ( Galdezo.Agent.BLL.Context
-            item in ( context as Galdezo.Agent.TaskHandlers.ZoneContext ).Zone.SystemContext.Contexts.List( context as Galdezo.Agent.TaskHandlers.ZoneContext ) )
+            item in ( context as Galdezo.Agent.ZoneContext ).Zone.SystemContext.BLLContext.List( context as Galdezo.Agent.ZoneContext ) )
             if ( !list.Contains( item.ID.ToString() ) )
             {
                 list.Add( item.ID.ToString() );

@@ -7,6 +7,7 @@ using Galdezo.Deploy;
 using Galdezo.Rest;
 using System.Collections.Generic;
 using Task = Galdezo.Rest.Task;
+using DeploymentContext = Galdezo.Agent.Config.Configuration.DeploymentContext;
 
 namespace Galdezo.Agent.BLL {
     public class Deployment : Entity<Guid>
@@ -53,15 +54,15 @@ namespace Galdezo.Agent.BLL {
         }
 
         internal bool apply( ZoneContext context ) {
-            return context.registry.snapshots.Get(ID, Stage)?.IsApplied(context) ?? false;
+            return context.Zone.Packages.Get(context, ID, null)?.IsInstalled(context) ?? false;
 
         }
 
         [RestOperation( Type = RestOperationKind.Action )]
         public Task Install( RestRequestContext request, Dictionary<string, string> variables = null, bool resume = false){
             ZoneContext context = (request.Session as ZoneContext);
-            if (Configuration.Deployment.Context == DeploymentContext.Agent) context = context.registry.context;
-            return new Task(context.registry.deployments.DeploymentStart( context, ID, Stage, resume));
+            if (Configuration.Deployment.Context == DeploymentContext.Agent) context = context.Zone.SystemContext;
+            return new Task(context.Zone.Deployments.DeploymentStart( context, ID, Stage, resume));
         }
 
     }

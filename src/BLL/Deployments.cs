@@ -28,10 +28,10 @@ namespace Galdezo.Agent.BLL
 
         internal DeploymentStart DeploymentStart( ZoneContext context, Guid deploymentId, PackageStage stage, bool resume = false ) {
             lock (syncRoot) {
-                if (runningStartTask != null && !runningStartTask.IsCompleted) 
+                if (runningStartTask != null && !runningStartTask.Done) 
                     throw new RestException(HttpStatusCode.BadRequest, "Deploment", "Cannot start deployment since this agent is already running a deployment");
 
-                runningStartTask = new DeploymentStart(context, deploymentId, stage, null, resume);
+                runningStartTask = new DeploymentStart(context, deploymentId);
                 runningStartTask.Enqueue(false, false);
                 
                 return runningStartTask;
@@ -41,7 +41,7 @@ namespace Galdezo.Agent.BLL
         private static void Refresh( ZoneContext context )
         {
             try {
-                context.registry.Refresh( context, RefreshFlags.Deployments | RefreshFlags.Forced, 5000, false );
+                context.Zone.Refresh( context, RefreshFlags.Deployments | RefreshFlags.Forced, 5000, false );
             }
             catch (Exception ex)
             {
@@ -56,7 +56,11 @@ namespace Galdezo.Agent.BLL
             lock (syncRoot)
             {
                 Deployment deployment;
-                if (deployments.TryGetValue(id, out deployment)) return deployment;
+                if (deployments.TryGetValue(id, out deployment))
+                {
+                    deployment.Enabled = !deployment.apply(context);
+                    return deployment;
+                }
             }
             
             return null;

@@ -1,6 +1,6 @@
 using Galdezo.API.Common;
 using Galdezo.API.Server;
-using Galdezo.Config;
+using Galdezo.Agent.Config;
 using Galdezo.Deploy;
 using System;
 using System.IO;
@@ -15,7 +15,7 @@ namespace Galdezo.Agent.Tasks
         private Galdezo.Deploy.ContentType fetchType;
         internal Galdezo.Deploy.ContentType FetchType { get => fetchType; private set => fetchType = value; }
 
-        internal ContentFetchTask(al context, Galdezo.Deploy.Content content, Galdezo.Deploy.ContentType fetchType) : base(context, null)
+        internal ContentFetchTask(ZoneContext context, Galdezo.Deploy.Content content, Galdezo.Deploy.ContentType fetchType) : base(context, null)
         {
             this.FetchType = fetchType;
             this.content = content;
@@ -33,23 +33,23 @@ namespace Galdezo.Agent.Tasks
             progress.Complete();
         }
 
-        internal override void __naa52cd823b66ae2f51565341()
+        internal override void Handle()
         {
-            if (!uf.ve.vc.ck(content, FetchType))
+            if (!Context.Zone.Contents.IsCached(content, FetchType))
             {
                 string name = null;
                 long length = 0L;
-                Stream stream = (FetchType != 0) ? Galdezo.API.Server.Content.Get(uf, content.contentId, ref name, ref length) : Galdezo.API.Server.Content.Action(uf, content.contentId, ref name, ref length);
+                Stream stream = (FetchType != 0) ? Galdezo.API.Server.Content.Get(Context, content.contentId, ref name, ref length) : Galdezo.API.Server.Content.Action(Context, content.contentId, ref name, ref length);
                 using (stream)
                 {
-                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 62686), new object[3]
+                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, StringTable.Get("", 62686), new object[3]
                     {
                         content.contentId,
                         content.size,
                         content.hash
                     });
                     progress.Total = ((content.size != -1 && content.size != 0L) ? content.size : ((length != 0L) ? length : 1L));
-                    using (FileStream fileStream = uf.ve.vc.cj(content.contentId, FetchType, true))
+                    using (FileStream fileStream = Context.Zone.Contents.Open(content.contentId, FetchType, true))
                     {
                         if (content.hash != null && Configuration.Content.Hash)
                         {
@@ -59,10 +59,10 @@ namespace Galdezo.Agent.Tasks
                                 CopyAsync(stream, cryptoStream).Wait();
                                 cryptoStream.FlushFinalBlock();
                             }
-                            string hash = BitConverter.ToString(sha.Hash).Replace(bl.sh("", 60370), "");
+                            string hash = BitConverter.ToString(sha.Hash).Replace(StringTable.Get("", 60370), "");
                             if (!string.Equals(hash, content.hash, StringComparison.OrdinalIgnoreCase))
                             {
-                                throw new InvalidDataException(string.Format(bl.sh("", 60181), content.contentId, hash, content.hash));
+                                throw new InvalidDataException(string.Format(StringTable.Get("", 60181), content.contentId, hash, content.hash));
                             }
                         }
                         else
@@ -70,7 +70,7 @@ namespace Galdezo.Agent.Tasks
                             CopyAsync(stream, fileStream).Wait();
                         }
                     }
-                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 63454), new object[3]
+                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, StringTable.Get("", 63454), new object[3]
                     {
                         content.contentId,
                         content.size,

@@ -10,14 +10,14 @@ namespace Galdezo.Agent.Tasks
         internal Guid PackageId => package.ID;
         internal bool Applicable { get => applicable; private set => applicable = value; }
 
-        internal PackageFilterTask(al context, Package package) : base(context, null)
+        internal PackageFilterTask(ZoneContext context, Package package) : base(context, null)
         {
             this.package = package;
         }
 
-        internal override void __naa52cd823b66ae2f51565341()
+        internal override void Handle()
         {
-            this.Applicable = !this.package.Filter(this.uf);
+            this.Applicable = !this.package.Filter(this.Context);
         }
     }
 }

@@ -1,12 +1,18 @@
 // Stand-in for the API client of the zone, the management server (Galdezo.API.Server.V2.Agent).
 // The zone commands other machines and is not rebuilt: it is a folder that the zone's URI in the
-// agent's settings points at. Its zone.json is the zone's answer to a refresh:
-//   { "zoneId": "<guid>", "contexts": [ { "contextId": "<guid>", "name": "...", "primary": true } ] }
+// agent's settings points at:
+//   zone.json                        the zone's answer to a refresh: { "zoneId": "<guid>",
+//                                    "contexts": [ { "contextId", "name", "primary" } ],
+//                                    "deployments": [ { "packageId", "name", "stage", "description" } ] }
+//   packages/<packageId>.json        a package: filters, action sets and their contents
+//   content/<contentId>/<filename>   a content file (actions/<contentId>/... for action content)
+//   events.log                       written: one JSON line for each event the agent sends
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Galdezo.Agent;
+using Galdezo.API.Common;
 using Newtonsoft.Json;
 
 namespace Galdezo.API.Server.V2.Agent
@@ -33,6 +39,7 @@ namespace Galdezo.API.Server.V2.Agent
 	{
 		public Guid zoneId;
 		public List<RefreshContextResponse> contexts;
+		public List<RefreshDeploymentResponse> deployments;
 	}
 
 	internal static class AgentAPI
@@ -50,7 +57,23 @@ namespace Galdezo.API.Server.V2.Agent
 			RefreshResponse answer = Call(() => JsonConvert.DeserializeObject<RefreshResponse>(File.ReadAllText(path)), timeout);
 			if ((flags & RefreshFlags.Contexts) == 0)
 				answer.contexts = null;
+			if ((flags & RefreshFlags.Deployments) == 0)
+				answer.deployments = null;
 			return answer;
+		}
+
+		internal static Galdezo.API.Server.Common.Package Package(ZoneContext context, Guid packageId)
+		{
+			string path = Path.Combine(Folder(context), "packages", packageId + ".json");
+			return JsonConvert.DeserializeObject<Galdezo.API.Server.Common.Package>(File.ReadAllText(path));
+		}
+
+		/// <summary>Sends an event of the agent to the zone.</summary>
+		internal static void Event(ZoneContext context, EventMessageType type, string message, Guid[] ids)
+		{
+			string line = JsonConvert.SerializeObject(new { time = DateTime.UtcNow, type = type.ToString(), message, ids });
+			lock (typeof(AgentAPI))
+				File.AppendAllText(Path.Combine(Folder(context), "events.log"), line + Environment.NewLine);
 		}
 
 		private static T Call<T>(Func<T> call, int timeout)

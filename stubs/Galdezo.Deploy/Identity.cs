@@ -2,6 +2,7 @@
 // desktop session, as the session's clone service reports it.
 using System;
 using System.Collections.Generic;
+using Galdezo.Agent;
 
 namespace Galdezo.Deploy
 {
@@ -13,6 +14,12 @@ namespace Galdezo.Deploy
 		public Identity(DeployContext ownerContext)
 		{
 			this.OwnerContext = ownerContext;
+		}
+
+		/// <summary>Runs a package filter for this identity, with its variables.</summary>
+		internal bool ExecuteFilter(ZoneContext context, Filter filter, object data, VariableSet variables)
+		{
+			return FilterHandlers.Get(filter).Match(context, filter, data, new VariableSet(variables, this.Variables));
 		}
 	}
 

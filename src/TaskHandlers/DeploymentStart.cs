@@ -1,38 +1,38 @@
 using Galdezo.API.Common;
-using Galdezo.Config;
+using Galdezo.Agent.Config;
 using Galdezo.Deploy;
 using Galdezo.Logger;
 using System;
 
-namespace Galdezo.Agent.Tasks
+namespace Galdezo.Agent.TaskHandlers
 {
-    public class DeploymentStartTask : TaskHandler
+    public class DeploymentStart : TaskHandler
     {
         private Guid deploymentId;
         internal System.Guid DeploymentId { get => deploymentId; private set => deploymentId = value; }
 
-        internal DeploymentStartTask(al context, Guid deploymentId, Progress progress = null) : base(context, progress)
+        internal DeploymentStart(ZoneContext context, Guid deploymentId, Progress progress = null) : base(context, progress)
         {
             this.DeploymentId = deploymentId;
         }
 
-        internal override void __naa52cd823b66ae2f51565341()
+        internal override void Handle()
         {
-            LogManager.Write((LogLevel)4, bl.sh("", 57887), new object[1]
+            LogManager.Write((LogLevel)4, StringTable.Get("", 57887), new object[1]
             {
-                um
+                Tag
             });
-            Package deployment = uf.ve.vb.ge(uf, DeploymentId, null);
-            if (deployment.Filter(uf))
+            Package deployment = Context.Zone.Packages.Get(Context, DeploymentId, null);
+            if (deployment.Filter(Context))
             {
-                LogManager.Write((LogLevel)4, bl.sh("", 63469), new object[2]
+                LogManager.Write((LogLevel)4, StringTable.Get("", 63469), new object[2]
                 {
                     deployment.Name,
                     deployment.ID
                 });
                 return;
             }
-            LogManager.Write((LogLevel)4, bl.sh("", 61909), new object[2]
+            LogManager.Write((LogLevel)4, StringTable.Get("", 61909), new object[2]
             {
                 deployment.Name,
                 deployment.ID
@@ -46,7 +46,7 @@ namespace Galdezo.Agent.Tasks
                     Configuration.Deployment.AutoStart.Timer = 0;
                     Configuration.Save((ConfigurationType)1);
                 }
-                deployment.Install(uf, progress, null, true);
+                deployment.Install(Context, progress, null, true);
                 if (Configuration.Deployment.Enabled)
                 {
                     Configuration.Deployment.Enabled = false;
@@ -63,7 +63,7 @@ namespace Galdezo.Agent.Tasks
             }
             finally
             {
-                LogManager.Write((LogLevel)4, bl.sh("", 61340), new object[2]
+                LogManager.Write((LogLevel)4, StringTable.Get("", 61340), new object[2]
                 {
                     deployment.Name,
                     deployment.ID
