@@ -132,6 +132,9 @@ internal sealed class WebUiService : Galdezo.WebServer.Service
 		// Register the index handler
 		base.RegisterHandler(new AgentIndexHandler("/index.html"));
 
+		// Register the REST API
+		base.RegisterHandler(new Galdezo.Rest.RestRequestHandler("/api/", new Galdezo.Agent.BLL.Agent()));
+
 		// Load plugins
 		foreach (System.Type type in Galdezo.Agent.BLL.PluginSystem.GetClasses(typeof(Galdezo.WebServer.RequestHandler)))
 		{

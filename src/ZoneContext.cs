@@ -39,6 +39,7 @@ namespace Galdezo.Agent
         internal WorkspaceTeams Teams { get { return this.teams; } }
 
 		internal Identity Identity { get { return this.User == null ? null : CloneService.Get(this.User.SessionID); } }
+		internal AgentServiceBase.IMSMethods SessionMethods { get { return this.Session == null ? null : AgentServiceBase.Get(this.Session.ID); } }
 
 		internal BLL.Variables Vars { get { return variables; } set { variables = value; } }
 		internal VariableSet Variables

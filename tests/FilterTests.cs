@@ -5,10 +5,11 @@ using System.Runtime.InteropServices;
 using Galdezo.Agent.Config;
 using Galdezo.Deploy;
 using Xunit;
-using Common = Galdezo.API.Server.V2.Common;
 
 namespace Galdezo.Agent.Tests
 {
+	using Common = Galdezo.API.Server.V2.Common;
+
 	public class FilterTests
 	{
 		private static readonly Guid Location = Guid.NewGuid();

@@ -6,6 +6,26 @@ namespace Galdezo.Agent.BLL
     public class Agent : Galdezo.Agent.BLL.Entity<string>
     {
         /// <summary>
+        /// Gets or sets whether the offline UI can be served.
+        /// </summary>
+        internal static bool IsOfflineUIAvailable { get; set; }
+
+        /// <summary>
+        /// Gets the path under which the offline UI is served.
+        /// </summary>
+        internal static string RequestOfflineContentURI { get { return "/"; } }
+
+        /// <summary>
+        /// Gets or sets the deployment mode of the agent.
+        /// </summary>
+        internal static Galdezo.Agent.BLL.DeploymentMode DeploymentMode { get; set; }
+
+        /// <summary>
+        /// Gets or sets the call that reloads the offline UI of the web server.
+        /// </summary>
+        internal static System.Action ReloadWebServer { get; set; }
+
+        /// <summary>
         /// Gets the identifier of the agent.
         /// </summary>
         /// <value>
@@ -66,7 +86,7 @@ namespace Galdezo.Agent.BLL
         public Galdezo.Agent.BLL.Zone
         Zone
         {
-            get { return new Galdezo.Agent.BLL.Zone( ( Galdezo.Rest.RestRequestContext.Current.Session as Galdezo.Agent.TaskHandlers.ZoneContext ).Zone ); }
+            get { return new Galdezo.Agent.BLL.Zone( ( Galdezo.Rest.RestRequestContext.Current.Session as Galdezo.Agent.ZoneContext ).Zone ); }
         }
 
         /// <summary>
@@ -105,8 +125,8 @@ namespace Galdezo.Agent.BLL
         public System.Collections.Generic.Dictionary<string, object>
         GetMetadata(Galdezo.Rest.RestRequestContext request, string path)
         {
-            Galdezo.Agent.TaskHandlers.ZoneContext
-            context = request.Session as Galdezo.Agent.TaskHandlers.ZoneContext;
+            Galdezo.Agent.ZoneContext
+            context = request.Session as Galdezo.Agent.ZoneContext;
 
             System.Collections.Generic.Dictionary<string, object>
             metadata = ( context.SessionMethods ?? throw new Galdezo.Rest.RestBadRequestException( StringTable.Get( "", 61376) ) ).GetMetadata( context.Variables.Parse( path ) );
@@ -139,8 +159,8 @@ namespace Galdezo.Agent.BLL
         public string
         SelectFile(Galdezo.Rest.RestRequestContext request, string title = null, string filter = null, bool followLinks = true)
         {
-            Galdezo.Agent.TaskHandlers.ZoneContext
-            context = request.Session as Galdezo.Agent.TaskHandlers.ZoneContext;
+            Galdezo.Agent.ZoneContext
+            context = request.Session as Galdezo.Agent.ZoneContext;
 
             Galdezo.Agent.AgentServiceBase.IMSMethods
             methods = context.SessionMethods ?? throw new Galdezo.Rest.RestBadRequestException( StringTable.Get( "", 57640) );
@@ -152,8 +172,8 @@ namespace Galdezo.Agent.BLL
         public string
         SelectIcon(Galdezo.Rest.RestRequestContext request, string title = null, string filter = null)
         {
-            Galdezo.Agent.TaskHandlers.ZoneContext
-            context = request.Session as Galdezo.Agent.TaskHandlers.ZoneContext;
+            Galdezo.Agent.ZoneContext
+            context = request.Session as Galdezo.Agent.ZoneContext;
 
             Galdezo.Agent.AgentServiceBase.IMSMethods
             methods = context.SessionMethods ?? throw new Galdezo.Rest.RestBadRequestException( StringTable.Get( "", 61488) );
@@ -165,8 +185,8 @@ namespace Galdezo.Agent.BLL
         public string
         SelectPath(Galdezo.Rest.RestRequestContext request, string title = null, bool create = false)
         {
-            Galdezo.Agent.TaskHandlers.ZoneContext
-            context = request.Session as Galdezo.Agent.TaskHandlers.ZoneContext;
+            Galdezo.Agent.ZoneContext
+            context = request.Session as Galdezo.Agent.ZoneContext;
 
             Galdezo.Agent.AgentServiceBase.IMSMethods
             methods = context.SessionMethods ?? throw new Galdezo.Rest.RestBadRequestException( StringTable.Get( "", 61227) );
@@ -178,8 +198,8 @@ namespace Galdezo.Agent.BLL
         public void
         Launcher(Galdezo.Rest.RestRequestContext request, bool show = true, bool startup = false)
         {
-            Galdezo.Agent.TaskHandlers.ZoneContext
-            context = request.Session as Galdezo.Agent.TaskHandlers.ZoneContext;
+            Galdezo.Agent.ZoneContext
+            context = request.Session as Galdezo.Agent.ZoneContext;
 
             Galdezo.Agent.AgentServiceBase.IMSMethods
             methods = context.SessionMethods ?? throw new Galdezo.Rest.RestBadRequestException( StringTable.Get( "", 61147) );

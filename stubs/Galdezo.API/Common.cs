@@ -79,6 +79,12 @@ namespace Galdezo.API.Server.V2.Common
 		public List<EntityAttribute> attributes;
 	}
 
+	public enum IdentityType
+	{
+		User,
+		Group
+	}
+
 	public enum EntityAttributeType
 	{
 		Text,

@@ -3,16 +3,25 @@
 using System;
 using System.Collections.Generic;
 using Galdezo.Agent;
+using Galdezo.API.Server.V2.Common;
 
 namespace Galdezo.Deploy
 {
 	public class Identity
 	{
+		public string ID { get; }
+		public string Name { get; }
+		public string DisplayName { get; }
+		public IdentityType Type { get; }
 		public DeployContext OwnerContext { get; }
 		public VariableSet Variables { get; } = new VariableSet();
 
-		public Identity(DeployContext ownerContext)
+		public Identity(string id, string name, string displayName, IdentityType type, DeployContext ownerContext)
 		{
+			this.ID = id;
+			this.Name = name;
+			this.DisplayName = displayName;
+			this.Type = type;
 			this.OwnerContext = ownerContext;
 		}
 
@@ -27,6 +36,13 @@ namespace Galdezo.Deploy
 	public static class CloneService
 	{
 		private static readonly Dictionary<Guid, Identity> identities = new Dictionary<Guid, Identity>();
+
+		/// <summary>A desktop session tells the identity of its user.</summary>
+		public static void Add(Guid sessionId, Identity identity)
+		{
+			lock (identities)
+				identities[sessionId] = identity;
+		}
 
 		public static Identity Get(Guid sessionId)
 		{
