@@ -28,13 +28,15 @@ namespace Galdezo.Agent
 		internal BLL.Deployments Deployments { get; } = new BLL.Deployments();
 		internal PackageCache Packages { get; } = new PackageCache();
 		internal Contents Contents { get; }
+		internal string CacheFolder { get; }
 
 		internal AgentContext(Uri uri, bool owner)
 		{
 			this.Uri = uri;
 			this.Owner = owner;
 			this.Key = new Guid(MD5.HashData(Encoding.UTF8.GetBytes(uri.AbsoluteUri)));
-			this.Contents = new Contents(Path.Combine(Configuration.CachePath, this.Key.ToString()));
+			this.CacheFolder = Path.Combine(Configuration.CachePath, this.Key.ToString());
+			this.Contents = new Contents(this.CacheFolder);
 			this.Config = Configuration.Zone;
 			this.Active = true;
 			this.Context = new BLL.EnvironmentContextToken(this);

@@ -1,7 +1,4 @@
 using Galdezo.Deploy;
-using Galdezo.Deploy.ApiManager;
-using Galdezo.Deploy.XmlManager;
-using Galdezo.Json.Rpc;
 using Galdezo.Logger;
 using Galdezo.Rest;
 using Microsoft.Win32;

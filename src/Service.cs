@@ -11,15 +11,18 @@ using Galdezo.WebServer;
 using Galdezo.Agent.Shared;
 using Galdezo.Agent.BLL;
 using Galdezo.Cache;
+using Galdezo.Deploy;
 
 namespace Galdezo.Agent
 {
     public sealed class Service
     {
         private static Thread thread = null;
-        private static HttpServer server = null;
+        private static WebUiService server = null;
         private static readonly EventWaitHandle stopEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
         private static readonly EventWaitHandle readyEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
+        // .NET 10 no longer raises ProcessExit on SIGTERM: the agent stops on it as on process exit.
+        private static PosixSignalRegistration terminate = null;
         internal void WaitForReady()
         {
             readyEvent.WaitOne();
@@ -64,6 +67,7 @@ namespace Galdezo.Agent
                     catch { }
 
                     AppDomain.CurrentDomain.ProcessExit += (_, e) => { _service.Shutdown(); };
+                    terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; _service.Shutdown(); });
                 }
 
                 stopEvent.WaitOne();
@@ -183,7 +187,7 @@ namespace Galdezo.Agent
             }
 
             LogManager.Write(LogLevel.Info, "Creating web server");
-            server = new HttpServer();
+            server = new WebUiService();
             server.AddPrefix(new ServicePrefix(IPAddress.Loopback, 5811));
             bool flag = false;
             string certPath = string.Empty;
@@ -416,17 +420,17 @@ namespace Galdezo.Agent
             resume = Configuration.Agent.Deployment.Resume;
             if (resume.HasValue)
             {
-                deployment = zone.Deployments.Get(Configuration.Agent.Deployment.Resume.Value);
+                deployment = zone.Deployments.Get(token, Configuration.Agent.Deployment.Resume.Value);
             }
             else if (!string.IsNullOrEmpty(Configuration.Zone.Deployment.AutoStart.Deployment))
             {
                 if (Guid.TryParse(Configuration.Zone.Deployment.AutoStart.Deployment, out Guid guid))
                 {
-                    deployment = zone.Deployments.Get(guid);
+                    deployment = zone.Deployments.Get(token, guid);
                 }
                 else
                 {
-                    foreach (var list in zone.Deployments.List())
+                    foreach (var list in zone.Deployments.List(token))
                     {
                         if (string.Equals(list.Name, Configuration.Zone.Deployment.AutoStart.Deployment, StringComparison.OrdinalIgnoreCase))
                         {
@@ -438,7 +442,7 @@ namespace Galdezo.Agent
             }
             else
             {
-                foreach (var list in zone.Deployments.List())
+                foreach (var list in zone.Deployments.List(token))
                 {
                     if (list.Enabled)
                     {
@@ -478,7 +482,7 @@ namespace Galdezo.Agent
                 try
                 {
                     token = EnvironmentContextToken.Get(zone);
-                    deployment.Execute(token, (VariableSet)null, Configuration.Agent.Deployment.Resume.HasValue, false);
+                    deployment.Install(new Galdezo.Rest.RestRequestContext(token), null, Configuration.Agent.Deployment.Resume.HasValue);
                 }
                 catch (Exception ex)
                 {

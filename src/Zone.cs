@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using Galdezo.Agent.Config;
+using Galdezo.Agent.Shared;
 using Galdezo.API.Common;
 using Galdezo.API.Server.V2.Agent;
 using Galdezo.Cache;
+using Galdezo.Deploy;
 using Galdezo.Logger;
 using Newtonsoft.Json;
 
@@ -25,6 +27,9 @@ namespace Galdezo.Agent
 		internal BLL.Deployments Deployments { get { return this.context.AgentContext.Deployments; } }
 		internal PackageCache Packages { get { return this.context.AgentContext.Packages; } }
 		internal Contents Contents { get { return this.context.AgentContext.Contents; } }
+		internal bool AgentAuthenticated { get { return this.ContactedAt != DateTime.MinValue; } }
+		internal BLL.Tasks Tasks { get { return new BLL.Tasks(this.context.AgentContext); } }
+		internal BLL.Workspaces Workspaces { get { return new BLL.Workspaces(this.context.AgentContext); } }
 
 		private string StatePath
 		{
@@ -47,12 +52,24 @@ namespace Galdezo.Agent
 			if (agent.FirstUpdateCheck == DateTime.MinValue)
 				agent.FirstUpdateCheck = agent.ContactedAt;
 
+			Database.Contacted(this);
+
 			Directory.CreateDirectory(Path.GetDirectoryName(this.StatePath));
 			RefreshResponse kept = File.Exists(this.StatePath) ? JsonConvert.DeserializeObject<RefreshResponse>(File.ReadAllText(this.StatePath)) : new RefreshResponse();
 			kept.zoneId = answer.zoneId;
 			kept.contexts = answer.contexts ?? kept.contexts;
 			kept.deployments = answer.deployments ?? kept.deployments;
 			File.WriteAllText(this.StatePath, JsonConvert.SerializeObject(kept));
+		}
+
+		/// <summary>Refreshes the zone for the token; tells the zone of the trigger first. Waiting, a failed refresh throws.</summary>
+		internal void Refresh(BLL.EnvironmentContextToken token, ZoneRefreshType type, TriggerEvent trigger, bool wait, bool force)
+		{
+			if (trigger != TriggerEvent.None)
+				AgentAPI.Trigger(token, trigger.ToString());
+			TaskHandler refresher = token.Refresh(type, EventType.Completed, wait, force);
+			if (wait && refresher.Exception != null)
+				throw new AgentException("Failed to refresh zone " + this.Uri, refresher.Exception);
 		}
 
 		/// <summary>Applies the zone's last answer kept on this device, without contacting the zone.</summary>
@@ -70,9 +87,18 @@ namespace Galdezo.Agent
 		{
 			context.AgentContext.ZoneID = answer.zoneId;
 			if (answer.contexts != null)
-				context.BLLContext.Update(answer.contexts.Select(c => new BLL.Context(c.contextId, c.name, c.primary)));
+				context.BLLContext.Update(answer.contexts.Select(c => new BLL.Context(c.contextId, c.name, c.primary, c.contentLocation)));
 			if (answer.deployments != null)
 				context.AgentContext.Deployments.UpdateSnapshot(answer.deployments);
+		}
+
+		/// <summary>Deletes what this device keeps of the zone: its last answer and its content.</summary>
+		internal void Remove()
+		{
+			if (File.Exists(this.StatePath))
+				File.Delete(this.StatePath);
+			if (Directory.Exists(this.context.AgentContext.CacheFolder))
+				Directory.Delete(this.context.AgentContext.CacheFolder, true);
 		}
 
 		/// <summary>Sends an event of the agent to the zone.</summary>

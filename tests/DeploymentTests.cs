@@ -84,6 +84,27 @@ namespace Galdezo.Agent.Tests
 		}
 
 		[Fact]
+		public void ContentComesFromTheLocationWhereItIs()
+		{
+			using TestZone zone = new TestZone("{ \"Content\": { \"Hash\": false } }");
+			string output = Path.Combine(zone.Root, "installed.txt");
+			zone.Package(PackageId, "cp setup.txt '" + output + "'");
+			string share = Path.Combine(zone.Root, "share");
+			Directory.CreateDirectory(Path.Combine(share, "content", "7"));
+			File.WriteAllText(Path.Combine(share, "content", "7", "setup.txt"), "local");
+			zone.Write("zone.json", "{ \"zoneId\": \"" + Guid.NewGuid() + "\", \"contexts\": [ { \"contextId\": \"" + Guid.NewGuid() + "\", \"primary\": true, \"contentLocation\": \"" + share + "\" } ] }");
+			ZoneContext context = new AgentContext(zone.Uri, true).Context;
+			Assert.Null(context.Refresh(ZoneRefreshType.Manual).Exception);
+			ContentLocationHandler.RegisterHandler();
+
+			DeploymentStart start = context.Zone.Deployments.DeploymentStart(context, PackageId, PackageStage.Production);
+			start.Wait();
+
+			Assert.Null(start.Exception);
+			Assert.Equal("local", File.ReadAllText(output));
+		}
+
+		[Fact]
 		public void ContentWithAnotherHashIsRefused()
 		{
 			using TestZone zone = new TestZone();

@@ -10,12 +10,14 @@ namespace Galdezo.Agent.BLL
 		public Guid ID { get; }
 		public string Name { get; }
 		internal bool Primary { get; }
+		internal string ContentLocation { get; }
 
-		internal Context(Guid id, string name, bool primary)
+		internal Context(Guid id, string name, bool primary, string contentLocation)
 		{
 			this.ID = id;
 			this.Name = name;
 			this.Primary = primary;
+			this.ContentLocation = contentLocation;
 		}
 	}
 

@@ -17,6 +17,8 @@ namespace Galdezo.Agent.BLL
 
 		private static readonly Dictionary<Guid, EnvironmentContextToken> sessions = new Dictionary<Guid, EnvironmentContextToken>();
 
+		private DateTime used = DateTime.UtcNow;
+
 		/// <summary>The scope of the web request the token serves.</summary>
 		internal EnvironmentScope Scope { get; set; }
 
@@ -55,7 +57,22 @@ namespace Galdezo.Agent.BLL
 			{
 				if (!sessions.TryGetValue(sessionId, out EnvironmentContextToken token))
 					sessions.Add(sessionId, token = new EnvironmentContextToken(Zones.Primary.SystemContext.AgentContext, sessionId, new UserContext(identity.Name, sessionId)));
+				token.used = DateTime.UtcNow;
 				return token;
+			}
+		}
+
+		/// <summary>Drops the session tokens of a zone last used before the time; gives how many.</summary>
+		internal static int Clean(AgentContext agent, DateTime before)
+		{
+			lock (sessions)
+			{
+				List<Guid> unused = new List<Guid>();
+				foreach (KeyValuePair<Guid, EnvironmentContextToken> session in sessions)
+					if (session.Value.AgentContext == agent && session.Value.used < before)
+						unused.Add(session.Key);
+				unused.ForEach(id => sessions.Remove(id));
+				return unused.Count;
 			}
 		}
 	}

@@ -2,11 +2,11 @@
 // The zone commands other machines and is not rebuilt: it is a folder that the zone's URI in the
 // agent's settings points at:
 //   zone.json                        the zone's answer to a refresh: { "zoneId": "<guid>",
-//                                    "contexts": [ { "contextId", "name", "primary" } ],
+//                                    "contexts": [ { "contextId", "name", "primary", "contentLocation" } ],
 //                                    "deployments": [ { "packageId", "name", "stage", "description" } ] }
 //   packages/<packageId>.json        a package: filters, action sets and their contents
 //   content/<contentId>/<filename>   a content file (actions/<contentId>/... for action content)
-//   events.log                       written: one JSON line for each event the agent sends
+//   events.log                       written: one JSON line for each event and trigger the agent sends
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,6 +33,7 @@ namespace Galdezo.API.Server.V2.Agent
 		public Guid contextId;
 		public string name;
 		public bool primary;
+		public string contentLocation;
 	}
 
 	public class RefreshResponse
@@ -71,9 +72,19 @@ namespace Galdezo.API.Server.V2.Agent
 		/// <summary>Sends an event of the agent to the zone.</summary>
 		internal static void Event(ZoneContext context, EventMessageType type, string message, Guid[] ids)
 		{
-			string line = JsonConvert.SerializeObject(new { time = DateTime.UtcNow, type = type.ToString(), message, ids });
+			Send(context, new { time = DateTime.UtcNow, type = type.ToString(), message, ids });
+		}
+
+		/// <summary>Tells the zone of an event that triggers the agent.</summary>
+		internal static void Trigger(ZoneContext context, string trigger)
+		{
+			Send(context, new { time = DateTime.UtcNow, type = "Trigger", trigger });
+		}
+
+		private static void Send(ZoneContext context, object message)
+		{
 			lock (typeof(AgentAPI))
-				File.AppendAllText(Path.Combine(Folder(context), "events.log"), line + Environment.NewLine);
+				File.AppendAllText(Path.Combine(Folder(context), "events.log"), JsonConvert.SerializeObject(message) + Environment.NewLine);
 		}
 
 		private static T Call<T>(Func<T> call, int timeout)

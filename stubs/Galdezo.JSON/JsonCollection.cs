@@ -2,7 +2,6 @@
 // JSON file, queried by "[{}].field" paths.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
@@ -51,7 +50,7 @@ namespace Galdezo.JSON.DB
 			bool none = token == null || token.Type == JTokenType.Null;
 			if (value == null || none)
 				return value == null && none;
-			return string.Equals(token.ToString(), Convert.ToString(value, CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase);
+			return string.Equals(token.ToString(), JToken.FromObject(value).ToString(), StringComparison.OrdinalIgnoreCase);
 		}
 	}
 
@@ -77,6 +76,12 @@ namespace Galdezo.JSON.DB
 					open.Add(path, collection = new JsonCollection<T>(path));
 				return collection;
 			}
+		}
+
+		public List<T> List()
+		{
+			lock (this.entries)
+				return this.entries.Select(e => e.ToObject<T>()).ToList();
 		}
 
 		public T FirstOrDefault(JsonQuery query)

@@ -9,6 +9,8 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Galdezo.WebServer
@@ -32,6 +34,20 @@ namespace Galdezo.WebServer
 		public ServiceSecurePrefix(IPAddress address, int port, X509Certificate2 certificate) : base(address, port)
 		{
 			this.Certificate = certificate;
+		}
+	}
+
+	/// <summary>Leaves the process's signals (Ctrl+C, SIGTERM) to the program that runs the server.</summary>
+	internal sealed class ProgramLifetime : IHostLifetime
+	{
+		public System.Threading.Tasks.Task WaitForStartAsync(System.Threading.CancellationToken cancellationToken)
+		{
+			return System.Threading.Tasks.Task.CompletedTask;
+		}
+
+		public System.Threading.Tasks.Task StopAsync(System.Threading.CancellationToken cancellationToken)
+		{
+			return System.Threading.Tasks.Task.CompletedTask;
 		}
 	}
 
@@ -62,6 +78,7 @@ namespace Galdezo.WebServer
 		{
 			WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
 			builder.Logging.ClearProviders();
+			builder.Services.AddSingleton<IHostLifetime, ProgramLifetime>();
 			builder.WebHost.ConfigureKestrel(kestrel =>
 			{
 				kestrel.AllowSynchronousIO = true;
