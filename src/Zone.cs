@@ -55,7 +55,7 @@ namespace Galdezo.Agent
 			Database.Contacted(this);
 
 			Directory.CreateDirectory(Path.GetDirectoryName(this.StatePath));
-			RefreshResponse kept = File.Exists(this.StatePath) ? JsonConvert.DeserializeObject<RefreshResponse>(File.ReadAllText(this.StatePath)) : new RefreshResponse();
+			RefreshResponse kept = Kept() ?? new RefreshResponse();
 			kept.zoneId = answer.zoneId;
 			kept.contexts = answer.contexts ?? kept.contexts;
 			kept.deployments = answer.deployments ?? kept.deployments;
@@ -75,12 +75,19 @@ namespace Galdezo.Agent
 		/// <summary>Applies the zone's last answer kept on this device, without contacting the zone.</summary>
 		internal void Verify(ZoneContext context, RefreshFlags flags)
 		{
-			if (!File.Exists(this.StatePath))
+			RefreshResponse kept = Kept();
+			if (kept == null)
 			{
 				LogManager.Write(LogLevel.Warning, "No local state of zone {0} to verify", this.Uri);
 				return;
 			}
-			Apply(context, JsonConvert.DeserializeObject<RefreshResponse>(File.ReadAllText(this.StatePath)));
+			Apply(context, kept);
+		}
+
+		/// <summary>The zone's last answer kept on this device, if any.</summary>
+		private RefreshResponse Kept()
+		{
+			return File.Exists(this.StatePath) ? JsonConvert.DeserializeObject<RefreshResponse>(File.ReadAllText(this.StatePath)) : null;
 		}
 
 		private static void Apply(ZoneContext context, RefreshResponse answer)

@@ -45,10 +45,15 @@ namespace Galdezo.Cache
 			this.Index.Upsert(new ContentEntry() { contentId = contentId, type = type, used = DateTime.UtcNow }, Item(contentId, type));
 		}
 
+		private string FilePath(long contentId, ContentType type)
+		{
+			return Path.Combine(this.folder, type == ContentType.FILE ? "Files" : "Actions", contentId.ToString());
+		}
+
 		/// <summary>The content's file in the cache, which is used from now.</summary>
 		internal string GetPath(long contentId, ContentType type)
 		{
-			string path = Path.Combine(this.folder, type == ContentType.FILE ? "Files" : "Actions", contentId.ToString());
+			string path = FilePath(contentId, type);
 			if (File.Exists(path))
 				Use(contentId, type);
 			return path;
@@ -64,7 +69,7 @@ namespace Galdezo.Cache
 		/// <summary>Opens the content's file in the cache for writing.</summary>
 		internal FileStream Open(long contentId, ContentType type, bool overwrite)
 		{
-			string path = GetPath(contentId, type);
+			string path = FilePath(contentId, type);
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			FileStream stream = new FileStream(path, overwrite ? FileMode.Create : FileMode.CreateNew, FileAccess.Write, FileShare.None);
 			Use(contentId, type);
