@@ -3,20 +3,20 @@ using Galdezo.Rest;
 
 namespace Galdezo.Agent.BLL
 {
-	/// <summary>An entity of the agent's REST API, known by its ID.</summary>
-	[RestResource]
-	public abstract class Entity<T> : IRestEntity
-	{
-		public abstract T ID { get; }
+    /// <summary>An entity of the agent's REST API, known by its ID.</summary>
+    [RestResource]
+    public abstract class Entity<T> : IRestEntity
+    {
+        public abstract T ID { get; }
 
-		protected virtual IEnumerable<IRestAnnotation> GetAnnotations(RestRequestContext request)
-		{
-			return new IRestAnnotation[0];
-		}
+        protected virtual IEnumerable<IRestAnnotation> GetAnnotations(RestRequestContext request)
+        {
+            return new IRestAnnotation[0];
+        }
 
-		IEnumerable<IRestAnnotation> IRestEntity.GetAnnotations(RestRequestContext request)
-		{
-			return GetAnnotations(request);
-		}
-	}
+        IEnumerable<IRestAnnotation> IRestEntity.GetAnnotations(RestRequestContext request)
+        {
+            return GetAnnotations(request);
+        }
+    }
 }

@@ -1,17 +1,17 @@
 namespace Galdezo.Agent.BLL
 {
-	public enum IdentityType
-	{
-		Unknown,
-		User,
-		Group
-	}
+    public enum IdentityType
+    {
+        Unknown,
+        User,
+        Group
+    }
 
-	/// <summary>Whether deployments run for the device's system, or for its user.</summary>
-	public enum DeploymentMode
-	{
-		None,
-		User,
-		System
-	}
+    /// <summary>Whether deployments run for the device's system, or for its user.</summary>
+    public enum DeploymentMode
+    {
+        None,
+        User,
+        System
+    }
 }
