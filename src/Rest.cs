@@ -7,7 +7,6 @@ namespace Galdezo.Agent
 	/// <summary>The REST clients of a context: the events they have been notified of.</summary>
 	internal class Rest
 	{
-		private readonly ZoneContext context;
 		private readonly List<EventType> events = new List<EventType>();
 
 		internal IList<EventType> Events
@@ -17,7 +16,6 @@ namespace Galdezo.Agent
 
 		internal Rest(ZoneContext context)
 		{
-			this.context = context;
 		}
 
 		internal void Refresh()

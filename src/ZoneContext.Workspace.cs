@@ -5,12 +5,10 @@ namespace Galdezo.Agent
 	/// <summary>The context's settings, which ZoneContext.ResetVariables drops.</summary>
 	internal class Settings
 	{
-		private readonly ZoneContext context;
 		private readonly Dictionary<string, string> values = new Dictionary<string, string>();
 
 		internal Settings(ZoneContext context)
 		{
-			this.context = context;
 		}
 
 		internal void Reset()
@@ -23,12 +21,10 @@ namespace Galdezo.Agent
 	/// <summary>The teams of the context's user, which ZoneContext.ResetVariables updates.</summary>
 	internal class WorkspaceTeams
 	{
-		private readonly ZoneContext context;
 		private readonly List<string> teams = new List<string>();
 
 		internal WorkspaceTeams(ZoneContext context)
 		{
-			this.context = context;
 		}
 
 		internal void Update()
@@ -41,12 +37,10 @@ namespace Galdezo.Agent
 	/// <summary>The properties of the context's workspace items, which ZoneContext.ResetVariables refreshes.</summary>
 	internal class WorkspaceItems
 	{
-		private readonly ZoneContext context;
 		private readonly Dictionary<string, string> properties = new Dictionary<string, string>();
 
 		internal WorkspaceItems(ZoneContext context)
 		{
-			this.context = context;
 		}
 
 		internal void RefreshProperties()
@@ -59,12 +53,10 @@ namespace Galdezo.Agent
 	/// <summary>The context's recent activity, which ZoneContext.ResetVariables refreshes.</summary>
 	internal class Activity
 	{
-		private readonly ZoneContext context;
 		private readonly List<string> entries = new List<string>();
 
 		internal Activity(ZoneContext context)
 		{
-			this.context = context;
 		}
 
 		internal void Refresh()

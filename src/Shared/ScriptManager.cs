@@ -63,7 +63,6 @@ namespace Galdezo.Agent.Shared
 		{
 			var sections = new Dictionary<string, List<KeyValuePair<string, string>>>(StringComparer.OrdinalIgnoreCase);
 			List<KeyValuePair<string, string>> current = null;
-			var pending = new Dictionary<string, string[]>();
 			foreach (string line in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
 			{
 				string text = line.Trim();

@@ -6,7 +6,6 @@ namespace Galdezo.Deploy
 {
 	public class DeployContext
 	{
-		private readonly object config;
 		private readonly UserContext user;
 		private readonly SessionContext session;
 
@@ -15,7 +14,6 @@ namespace Galdezo.Deploy
 
 		public DeployContext(object config, UserContext user, SessionContext session)
 		{
-			this.config = config;
 			this.user = user;
 			this.session = session;
 		}

@@ -7,12 +7,10 @@ namespace Galdezo.Rest
 	public class RestException : Exception
 	{
 		public HttpStatusCode Status { get; }
-		public string Target { get; }
 
 		public RestException(HttpStatusCode status, string target, string message) : base(message)
 		{
 			this.Status = status;
-			this.Target = target;
 		}
 	}
 
