@@ -16,9 +16,9 @@ namespace Galdezo.Agent.Tests
 	{
 		private static readonly Guid PackageId = Guid.NewGuid();
 
-		private static ZoneContext Start(TestZone zone)
+		private static ZoneContext Start(TestZone zone, params Guid[] others)
 		{
-			zone.Answer(Guid.NewGuid(), Guid.NewGuid(), PackageId);
+			zone.Answer(Guid.NewGuid(), Guid.NewGuid(), others.Prepend(PackageId).ToArray());
 			return new AgentContext(zone.Uri, true).Context;
 		}
 
@@ -28,8 +28,13 @@ namespace Galdezo.Agent.Tests
 			using TestZone zone = new TestZone("{ \"Agent\": { \"Deployment\": { \"Enabled\": true } }, \"Content\": { \"Hash\": false } }");
 			string output = Path.Combine(zone.Root, "installed.txt");
 			zone.Package(PackageId, "cat setup.txt > '" + output + "' && echo ' %PackageName%' >> '" + output + "'");
-			ZoneContext context = Start(zone);
-			Assert.True(context.Zone.Deployments.List(context).Single().Enabled);
+			Guid missing = Guid.NewGuid();
+			ZoneContext context = Start(zone, missing);
+			// A deployment whose package the zone lacks counts as not applied; its install fails with the zone's error.
+			Assert.All(context.Zone.Deployments.List(context), d => Assert.True(d.Enabled));
+			DeploymentStart failed = context.Zone.Deployments.DeploymentStart(context, missing, PackageStage.Production);
+			failed.Wait();
+			Assert.Contains(missing + ".json", failed.Exception.Message);
 
 			DeploymentStart start = context.Zone.Deployments.DeploymentStart(context, PackageId, PackageStage.Production);
 			start.Wait();
@@ -118,6 +123,12 @@ namespace Galdezo.Agent.Tests
 			FaultException fault = Assert.IsType<FaultException>(start.Exception);
 			Assert.Equal(FaultCode.CLIENT_PACKAGE_DISTRIBUTE, fault.Code);
 			Assert.Contains("PackageDistributeFailed", zone.Events);
+			Assert.False(File.Exists(output));
+
+			// The refused file left in the cache is not taken as cached the next time.
+			start = context.Zone.Deployments.DeploymentStart(context, PackageId, PackageStage.Production);
+			start.Wait();
+			Assert.IsType<FaultException>(start.Exception);
 			Assert.False(File.Exists(output));
 		}
 	}

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Galdezo.Agent.Config;
 using Galdezo.API.Server.V2.Agent;
 using Galdezo.Deploy;
+using Galdezo.Logger;
 using Galdezo.Rest;
 using System.Collections.Generic;
 using Task = Galdezo.Rest.Task;
@@ -54,7 +55,13 @@ namespace Galdezo.Agent.BLL {
         }
 
         internal bool apply( ZoneContext context ) {
-            return context.Zone.Packages.Get(context, ID, null)?.IsInstalled(context) ?? false;
+            try {
+                return context.Zone.Packages.Get(context, ID, null)?.IsInstalled(context) ?? false;
+            }
+            catch (Exception ex) {
+                LogManager.Write(LogLevel.Warning, "No package of deployment " + ID, ex);
+                return false;
+            }
 
         }
 
