@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using Galdezo.Agent.BLL;
 using Galdezo.Deploy;
 using Galdezo.JSON.DB;
@@ -59,11 +60,16 @@ namespace Galdezo.Cache
 			return path;
 		}
 
-		/// <summary>Whether the content is in the cache whole.</summary>
+		/// <summary>Whether the content is in the cache whole and, where it has a hash, with that SHA-256 hash.</summary>
 		internal bool IsCached(Content content, ContentType type)
 		{
 			FileInfo file = new FileInfo(GetPath(content.contentId, type));
-			return file.Exists && (content.size <= 0 || file.Length == content.size);
+			if (!file.Exists || (content.size > 0 && file.Length != content.size))
+				return false;
+			if (string.IsNullOrEmpty(content.hash))
+				return true;
+			using (FileStream stream = file.OpenRead())
+				return string.Equals(Convert.ToHexString(SHA256.HashData(stream)), content.hash, StringComparison.OrdinalIgnoreCase);
 		}
 
 		/// <summary>Opens the content's file in the cache for writing.</summary>
