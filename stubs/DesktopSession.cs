@@ -1,11 +1,15 @@
 // Stand-in for a user's desktop session, another program: it connects to the agent with the
-// session functions (dialogs, launcher, file metadata) and its user's identity. No one clicks
-// its dialogs: a file dialog picks the first file of the user's home folder that the filter
-// takes, a folder dialog the home folder itself.
+// session functions (dialogs, launcher, file metadata) and its user's identity. As the desktop
+// program connects when its user logs on, one session connects when the agent starts: for the
+// account that runs the agent, with its home folder as UserProfile. No one clicks its dialogs:
+// a file dialog picks the first file of the user's home folder that the filter takes, a folder
+// dialog the home folder itself.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Galdezo.Agent;
 using Galdezo.API.Server.V2.Common;
 using Galdezo.Deploy;
@@ -24,6 +28,14 @@ namespace Galdezo.Desktop
 		{
 			this.UserName = userName;
 			this.Home = home;
+		}
+
+		/// <summary>Runs as the agent's program loads; tests connect their own sessions.</summary>
+		[ModuleInitializer]
+		internal static void ConnectAtStart()
+		{
+			if (Assembly.GetEntryAssembly() == typeof(DesktopSession).Assembly)
+				new DesktopSession(Environment.UserName, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)).Connect();
 		}
 
 		public void Connect()

@@ -39,28 +39,33 @@ namespace Galdezo.Agent.Tests
 			zone.Answer(Guid.NewGuid(), Guid.NewGuid());
 			File.WriteAllText(Configuration.AgentConfigPath, "{ \"Zone\": { \"Uri\": \"" + zone.Uri.AbsoluteUri + "\" } }");
 			X509Certificate2 root = Certificates(Path.Combine(zone.Root, "Resources"));
-			Service service = new Service();
-
-			service.StartThread(new string[0]);
-			Assert.True(System.Threading.Tasks.Task.Run(service.WaitForReady).Wait(60000));
-			using (HttpClient client = new HttpClient(new HttpClientHandler() { ServerCertificateCustomValidationCallback = (m, c, ch, e) => c.Subject == "CN=Agent" }))
-			{
-				Assert.Contains("\"ID\":\"\"", client.GetStringAsync("http://127.0.0.1:5811/api/").Result);
-				Assert.Contains("Galdezo Agent", client.GetStringAsync("https://127.0.0.1:5812/index.html").Result);
-				service.Shutdown();
-				Assert.ThrowsAny<Exception>(() => client.GetStringAsync("http://127.0.0.1:5811/api/").Result);
-			}
-
-			string log = File.ReadAllText(Path.Combine(zone.Root, "Logs", "GaldezoAgent.log"));
-			Assert.Contains("service started at " + RuntimeConfig.FormatVersion(), log);
-			Assert.EndsWith("Service stopped", log.TrimEnd());
-			Assert.False(Zones.Primary.SystemContext.AgentContext.Active);
-			Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute, File.GetUnixFileMode(Configuration.DataPath));
 			using X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
 			store.Open(OpenFlags.ReadWrite);
-			X509Certificate2Collection added = store.Certificates.Find(X509FindType.FindByThumbprint, root.Thumbprint, false);
-			Assert.Single(added);
-			store.Remove(added[0]);
+			try
+			{
+				Service service = new Service();
+
+				service.StartThread(new string[0]);
+				Assert.True(System.Threading.Tasks.Task.Run(service.WaitForReady).Wait(60000));
+				using (HttpClient client = new HttpClient(new HttpClientHandler() { ServerCertificateCustomValidationCallback = (m, c, ch, e) => c.Subject == "CN=Agent" }))
+				{
+					Assert.Contains("\"ID\":\"\"", client.GetStringAsync("http://127.0.0.1:5811/api/").Result);
+					Assert.Contains("Galdezo Agent", client.GetStringAsync("https://127.0.0.1:5812/index.html").Result);
+					service.Shutdown();
+					Assert.ThrowsAny<Exception>(() => client.GetStringAsync("http://127.0.0.1:5811/api/").Result);
+				}
+
+				string log = File.ReadAllText(Path.Combine(zone.Root, "Logs", "GaldezoAgent.log"));
+				Assert.Contains("service started at " + RuntimeConfig.FormatVersion(), log);
+				Assert.EndsWith("Service stopped", log.TrimEnd());
+				Assert.False(Zones.Primary.SystemContext.AgentContext.Active);
+				Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute, File.GetUnixFileMode(Configuration.DataPath));
+				Assert.Single(store.Certificates.Find(X509FindType.FindByThumbprint, root.Thumbprint, false));
+			}
+			finally
+			{
+				store.RemoveRange(store.Certificates.Find(X509FindType.FindByThumbprint, root.Thumbprint, false));
+			}
 		}
 
 		private static string StartDeployment(TestZone zone, string deployment)
@@ -80,7 +85,7 @@ namespace Galdezo.Agent.Tests
 		public void StartDeploymentResumesOrStartsTheDeploymentItIsGiven()
 		{
 			using TestZone zone = new TestZone();
-			zone.Answer(Guid.NewGuid(), Guid.NewGuid(), First, Second);
+			zone.Answer(Guid.NewGuid(), Guid.NewGuid(), First, Second, Guid.NewGuid());
 			zone.Package(First, "touch '" + Path.Combine(zone.Root, "first.out") + "'");
 			zone.Package(Second, "touch '" + Path.Combine(zone.Root, "second.out") + "'");
 
