@@ -253,10 +253,11 @@ internal sealed class WebUiService : Galdezo.WebServer.Service
 
 			// Script sources are limited to original request origin 'self' and if available, vendor sources
 			Galdezo.WebServer.RequestSecurity.HtmlContext htmlContext = contentContext as Galdezo.WebServer.RequestSecurity.HtmlContext;
+			securityPolicy.Append("script-src 'self'");
 			if (htmlContext != null && !String.IsNullOrWhiteSpace(htmlContext.CspScriptSources))
 			{
 				// Add additional CSP script sources
-				securityPolicy.Append("script-src 'self' ");
+				securityPolicy.Append(' ');
 				securityPolicy.Append(htmlContext.CspScriptSources);
 			}
 			securityPolicy.Append("; ");

@@ -495,7 +495,7 @@ namespace Galdezo.Agent
 					if (exception != null && exception.Code == FaultCode.CLIENT_ABORTED)
 						throw;
 					context.Zone.Send(EventMessageType.PackageUninstallFailed, e.ToString(), new Guid[] { this.ID });
-					throw new FaultException(FaultCode.CLIENT_PACKAGE_LAUNCH, e.Message);
+					throw new FaultException(FaultCode.CLIENT_PACKAGE_UNINSTALL, e.Message);
 				}
 			}
 			finally

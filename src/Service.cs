@@ -287,7 +287,7 @@ namespace Galdezo.Agent
                                 {
                                     if (zone.AgentAuthenticated || Configuration.Agent.Registration.Type != RegistrationType.None)
                                     {
-                                        if (Configuration.Zone.Refresh.Interval > 0 && (i % (Configuration.Zone.Refresh.Interval / 60)) == 0) { zone.Refresh(token, ZoneRefreshType.Manual, TriggerEvent.Refresh, false, false); }
+                                        if (Configuration.Zone.Refresh.Interval > 0 && (i % Math.Max(1, Configuration.Zone.Refresh.Interval / 60)) == 0) { zone.Refresh(token, ZoneRefreshType.Manual, TriggerEvent.Refresh, false, false); }
                                     }
                                 }
                                 catch (AgentException ex)

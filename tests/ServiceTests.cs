@@ -37,7 +37,7 @@ namespace Galdezo.Agent.Tests
 		{
 			using TestZone zone = new TestZone();
 			zone.Answer(Guid.NewGuid(), Guid.NewGuid());
-			File.WriteAllText(Configuration.AgentConfigPath, "{ \"Zone\": { \"Uri\": \"" + zone.Uri.AbsoluteUri + "\" } }");
+			File.WriteAllText(Configuration.AgentConfigPath, "{ \"Agent\": { \"Registration\": { \"Type\": \"Automatic\" } }, \"Zone\": { \"Uri\": \"" + zone.Uri.AbsoluteUri + "\", \"Refresh\": { \"Interval\": 30 } } }");
 			X509Certificate2 root = Certificates(Path.Combine(zone.Root, "Resources"));
 			using X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
 			store.Open(OpenFlags.ReadWrite);
@@ -51,6 +51,8 @@ namespace Galdezo.Agent.Tests
 				{
 					Assert.Contains("\"ID\":\"\"", client.GetStringAsync("http://127.0.0.1:5811/api/").Result);
 					Assert.Contains("Galdezo Agent", client.GetStringAsync("https://127.0.0.1:5812/index.html").Result);
+					// The loop's first pass, 10 s after the start, refreshes the zone: an interval under a minute means each pass.
+					System.Threading.Thread.Sleep(15000);
 					service.Shutdown();
 					Assert.ThrowsAny<Exception>(() => client.GetStringAsync("http://127.0.0.1:5811/api/").Result);
 				}
@@ -58,6 +60,7 @@ namespace Galdezo.Agent.Tests
 				string log = File.ReadAllText(Path.Combine(zone.Root, "Logs", "GaldezoAgent.log"));
 				Assert.Contains("service started at " + RuntimeConfig.FormatVersion(), log);
 				Assert.EndsWith("Service stopped", log.TrimEnd());
+				Assert.DoesNotContain("Failed to refresh the zone", log);
 				Assert.False(Zones.Primary.SystemContext.AgentContext.Active);
 				Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute, File.GetUnixFileMode(Configuration.DataPath));
 				Assert.Single(store.Certificates.Find(X509FindType.FindByThumbprint, root.Thumbprint, false));

@@ -102,6 +102,7 @@ namespace Galdezo.Agent.Tests
 
 			Assert.True(BLL.Agent.IsOfflineUIAvailable);
 			Assert.Equal("offline one", Get("/"));
+			Assert.Equal("script-src 'self'", Send(HttpMethod.Get, "/").Headers.GetValues("Content-Security-Policy").Single().Split(';')[1]);
 			Zip(Path.Combine(this.zone.Root, "Cache", "UI.zip"), "index.html", "offline two");
 			this.server.RefreshOfflineUi();
 			Assert.Equal("offline two", Get("/"));

@@ -69,12 +69,16 @@ namespace Galdezo.Agent.BLL
         public override IEnumerable<Deployment> List( ZoneContext context) {
             Refresh(context);
 
+            List<Deployment> list;
             lock (syncRoot) {
-                foreach (var deployment in deployments)
-                {
-                    deployment.Value.Enabled = !deployment.Value.apply(context);
-                    yield return deployment.Value;
+                list = new List<Deployment>(deployments.Values);
+            }
+            foreach (var deployment in list)
+            {
+                lock (syncRoot) {
+                    deployment.Enabled = !deployment.apply(context);
                 }
+                yield return deployment;
             }
         }
 

@@ -10,7 +10,7 @@ namespace Galdezo.Agent.BLL{
         public string ID => data.ID;
 
         [RestProperty]
-        public IdentityType Type => data.Type == API.Server.V2.Common.IdentityType.User ? IdentityType.User : IdentityType.Unknown;
+        public IdentityType Type => data.Type == API.Server.V2.Common.IdentityType.User ? IdentityType.User : IdentityType.Group;
 
         [RestProperty]
         public string Name => data.Name;

@@ -19,7 +19,7 @@ namespace Galdezo.Agent.TaskHandlers
         {
             get
             {
-                return this._package ?? (this._package = this._context.WorkspaceManager.Packages.Get(PackageID, PackageStage));
+                return this._package ?? (this._package = base.Context.WorkspaceManager.Packages.Get(PackageID, PackageStage));
             }
         }
 
@@ -72,9 +72,9 @@ namespace Galdezo.Agent.TaskHandlers
             this.PackageStage = stage;
         }
 
-        internal override void RunWorker()
+        internal override void Handle()
         {
-            LogManager.Write(LogLevel.Info, "PackageDistribute.RunWorker({0},{1})", this.PackageID, this.PackageStage);
+            LogManager.Write(LogLevel.Info, "PackageDistribute.Handle({0},{1})", this.PackageID, this.PackageStage);
             
             Package package = this.PackageRef;
             if (package == null)
@@ -90,7 +90,7 @@ namespace Galdezo.Agent.TaskHandlers
                 this.progress.Name = "Package :: " + package.Name;
             }
 
-            if (package.IsMetaPackage(this._context))
+            if (package.IsMetaPackage(base.Context))
             {
                 LogManager.Write(LogLevel.Info, "Skipping '{0}' ({1}, {2})", package.Name, package.ID, package.Version);
                 return;
@@ -100,7 +100,7 @@ namespace Galdezo.Agent.TaskHandlers
             environment.Set("sys.package.guid", package.ID.ToString());
             environment.Set("sys.package.revision", package.Version.ToString());
 
-            String sbDir = Path.Combine(this._context.ConfigurationManager.Get("Sandbox"), Guid.NewGuid().ToString());
+            String sbDir = Path.Combine(base.Context.ConfigurationManager.Get("Sandbox"), Guid.NewGuid().ToString());
             environment.Set("sys.package.sandbox", sbDir);
 
             LogManager.Write(LogLevel.Info, "Processing {0}(id{1}, ver{2})", package.Name, package.ID, package.Version);
@@ -115,7 +115,7 @@ namespace Galdezo.Agent.TaskHandlers
         
             try
             {
-                package.Process(this._context, this.progress, environment, this.Sandbox, true, this.Context);
+                package.Process(base.Context, this.progress, environment, this.Sandbox, true, this.Context);
             }
 
             catch (DeployException e)

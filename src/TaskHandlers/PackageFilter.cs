@@ -32,9 +32,9 @@ namespace Galdezo.Agent.TaskHandlers
             this._package = package;
         }
 
-        internal override void RunWorker()
+        internal override void Handle()
         {
-            this.IsMetaPackage = !this._package.IsMetaPackage(this._context);
+            this.IsMetaPackage = this._package.IsMetaPackage(this.Context);
         }
     }
 }

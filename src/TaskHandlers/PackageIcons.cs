@@ -18,17 +18,17 @@ namespace Galdezo.Agent.TaskHandlers
         {
         }
 
-        internal override void RunWorker()
+        internal override void Handle()
         {
             if (Configuration.NativeIcons.Primary)
             {
-                if (!this._context.ClientPreferences)
+                if (!this.Context.ClientPreferences)
                 {
                     return;
                 }
             }
 
-            IEnumerable<WorkspaceItem> items = this._context.WorkspaceManager.List(this._context);
+            IEnumerable<WorkspaceItem> items = this.Context.WorkspaceManager.List(this.Context);
             List<PackageIcon> icons = new List<PackageIcon>();
             Boolean taskbar = false;
 
@@ -50,7 +50,7 @@ namespace Galdezo.Agent.TaskHandlers
                 {
                     try
                     {
-                        icon = item.Icon.ToIcon(this._context);
+                        icon = item.Icon.ToIcon(this.Context);
                         if (icon == null)
                         {
                             LogManager.Write(LogLevel.Error, "Failed to load icon resource: {0}, package-guid: {1}", item.ID, item.Icon.ID);
@@ -93,7 +93,7 @@ namespace Galdezo.Agent.TaskHandlers
 
             try
             {
-                this._context.UserIconManager.UpdateIcons(icons);
+                this.Context.UserIconManager.UpdateIcons(icons);
             }
 
             catch (Exception e)

@@ -19,7 +19,7 @@ namespace Galdezo.Agent.TaskHandlers
 		private ExecuteContext executeContext;
 		private bool continueOnSkip;
 
-		internal Package Package => cachedPackage ?? (cachedPackage = aht.aix.ait.Get(PackageId, Stage));
+		internal Package Package => cachedPackage ?? (cachedPackage = Context.aix.ait.Get(PackageId, Stage));
 		internal Guid PackageId                  { get => packageId; private set => packageId = value; }
 		internal PackageStage Stage              { get => stage; private set => stage = value; }
 		internal string StageName                { get => stageName; set => stageName = value; }
@@ -34,7 +34,7 @@ namespace Galdezo.Agent.TaskHandlers
 			Stage = stage;
 		}
 
-		internal override void __n50a0f223bb57b1cd177bbcc7()
+		internal override void Handle()
 		{
 			LogManager.Write(LogLevel.Info, "Starting Repairing package {0} stage: {1}", PackageId, Stage);
 
@@ -45,14 +45,14 @@ namespace Galdezo.Agent.TaskHandlers
 				return;
 			}
 
-			LogManager.Write(LogLevel.Info, "Repairing package {0}, {1} stage: {2}", PackageId, package.Stage);
+			LogManager.Write(LogLevel.Info, "Repairing package {0} stage: {1}", PackageId, package.Stage);
 			
 			if (progress != null)
 			{
 				progress.Name = "Repairing package: " + package.Name;
 			}
 
-			if (package.ace(aht))
+			if (package.ace(Context))
 			{
 				LogManager.Write(LogLevel.Info, "No repair needed for package: {0}, {1}, {2} stage: {3}", package.Name, package.ID, package.Version, StageName);
 				return;
@@ -61,7 +61,7 @@ namespace Galdezo.Agent.TaskHandlers
 			var set = new VariableSet(Variables);
 			set.Set($"$package_id", package.ID.ToString());
 			set.Set($"$package_version", package.Version.ToString());
-			set.Set($"$package_temp", Path.Combine(aht.ajh.Get("$local_path"), Guid.NewGuid().ToString()));
+			set.Set($"$package_temp", Path.Combine(Context.ajh.Get("$local_path"), Guid.NewGuid().ToString()));
 
 			LogManager.Write(LogLevel.Info, "Starting Repairing package: {0}, {1}, {2} stage: {3}", package.Name, package.ID, package.Version, StageName);
 			if (LogManager.HasLogLevel(LogLevel.Debug))
@@ -74,7 +74,7 @@ namespace Galdezo.Agent.TaskHandlers
 
 			try
 			{
-				package.acu(aht, new Progress(2, progress), set, StageName, ExecuteContext);
+				package.acu(Context, new Progress(2, progress), set, StageName, ExecuteContext);
 			}
 			catch (DeployException ex)
 			{

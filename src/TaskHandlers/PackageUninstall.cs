@@ -114,7 +114,7 @@ namespace Galdezo.Agent.TaskHandlers
         /// <summary>
         /// Executes the task.
         /// </summary>
-        internal override void Execute( )
+        internal override void Handle( )
         {
             // Log event
             Galdezo.Logger.LogManager.Write( Galdezo.Logger.LogLevel.Information, StringTable.Get( "", 58561), new object[] { DeploymentID, TargetStage } );

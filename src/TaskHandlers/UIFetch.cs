@@ -25,14 +25,14 @@ namespace Galdezo.Agent.TaskHandlers
 			progress.Complete(); 
 		}
 
-		internal override void __n50a0f223bb57b1cd177bbcc7()
+		internal override void Handle()
 		{
-			string path = Path.Combine(Configuration.CachePath, @"\Data\UI\Galdezo_Workspace.exe");
-			if (!Directory.Exists(Configuration.CachePath))
-				Directory.CreateDirectory(Configuration.CachePath);
+			string path = Path.Combine(Configuration.CachePath, "Data", "UI", "Galdezo_Workspace.exe");
+			if (!Directory.Exists(Path.GetDirectoryName(path)))
+				Directory.CreateDirectory(Path.GetDirectoryName(path));
 
 			var date = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : (DateTime?)null;
-			var response = Content.GetUI(aht, date);
+			var response = Content.GetUI(Context, date);
 			
 			if (response.OutputStream == Stream.Null)
 			{

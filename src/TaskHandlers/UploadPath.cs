@@ -40,7 +40,7 @@ namespace Galdezo.Agent.TaskHandlers
         /// <summary>
         /// Executes the task.
         /// </summary>
-        internal override void Execute( )
+        internal override void Handle( )
         {
             // Local
             System.String archive = null;
