@@ -18,25 +18,14 @@ namespace Galdezo.Agent.TaskHandlers
 
         internal override void Handle()
         {
-            LogManager.Write((LogLevel)4, StringTable.Get("", 57887), new object[1]
-            {
-                Tag
-            });
+            LogManager.Write(LogLevel.Info, StringTable.Get("", 57887), Tag);
             Package deployment = Context.Zone.Packages.Get(Context, DeploymentId, null);
             if (deployment.Filter(Context))
             {
-                LogManager.Write((LogLevel)4, StringTable.Get("", 63469), new object[2]
-                {
-                    deployment.Name,
-                    deployment.ID
-                });
+                LogManager.Write(LogLevel.Info, StringTable.Get("", 63469), deployment.Name, deployment.ID);
                 return;
             }
-            LogManager.Write((LogLevel)4, StringTable.Get("", 61909), new object[2]
-            {
-                deployment.Name,
-                deployment.ID
-            });
+            LogManager.Write(LogLevel.Info, StringTable.Get("", 61909), deployment.Name, deployment.ID);
             try
             {
                 if (Configuration.Deployment.Enabled)
@@ -44,30 +33,26 @@ namespace Galdezo.Agent.TaskHandlers
                     Configuration.Deployment.AutoStart.Deployment = deployment.ID.ToString();
                     Configuration.Deployment.AutoStart.Enabled = true;
                     Configuration.Deployment.AutoStart.Timer = 0;
-                    Configuration.Save((ConfigurationType)1);
+                    Configuration.Save(ConfigurationType.Agent);
                 }
                 deployment.Install(Context, progress, null, true);
                 if (Configuration.Deployment.Enabled)
                 {
                     Configuration.Deployment.Enabled = false;
-                    Configuration.Save((ConfigurationType)1);
+                    Configuration.Save(ConfigurationType.Agent);
                     Configuration.Deployment.Enabled = true;
                 }
             }
             catch (FaultException ex)
             {
-                if ((int)ex.Code != 3006)
+                if (ex.Code != FaultCode.CLIENT_ABORTED)
                 {
                     throw;
                 }
             }
             finally
             {
-                LogManager.Write((LogLevel)4, StringTable.Get("", 61340), new object[2]
-                {
-                    deployment.Name,
-                    deployment.ID
-                });
+                LogManager.Write(LogLevel.Info, StringTable.Get("", 61340), deployment.Name, deployment.ID);
             }
         }
     }

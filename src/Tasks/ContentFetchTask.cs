@@ -39,15 +39,10 @@ namespace Galdezo.Agent.Tasks
             {
                 string name = null;
                 long length = 0L;
-                Stream stream = (FetchType != 0) ? Galdezo.API.Server.Content.Get(Context, content.contentId, ref name, ref length) : Galdezo.API.Server.Content.Action(Context, content.contentId, ref name, ref length);
+                Stream stream = (FetchType != ContentType.ACTION) ? Galdezo.API.Server.Content.Get(Context, content.contentId, ref name, ref length) : Galdezo.API.Server.Content.Action(Context, content.contentId, ref name, ref length);
                 using (stream)
                 {
-                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, StringTable.Get("", 62686), new object[3]
-                    {
-                        content.contentId,
-                        content.size,
-                        content.hash
-                    });
+                    Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Notice, StringTable.Get("", 62686), content.contentId, content.size, content.hash);
                     progress.Total = ((content.size != -1 && content.size != 0L) ? content.size : ((length != 0L) ? length : 1L));
                     using (FileStream fileStream = Context.Zone.Contents.Open(content.contentId, FetchType, true))
                     {
@@ -70,12 +65,7 @@ namespace Galdezo.Agent.Tasks
                             CopyAsync(stream, fileStream).Wait();
                         }
                     }
-                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, StringTable.Get("", 63454), new object[3]
-                    {
-                        content.contentId,
-                        content.size,
-                        content.hash
-                    });
+                    Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Notice, StringTable.Get("", 63454), content.contentId, content.size, content.hash);
                 }
             }
         }
