@@ -189,7 +189,7 @@ namespace Galdezo.Agent
             LogManager.Write(LogLevel.Info, "Creating web server");
             server = new WebUiService();
             server.AddPrefix(new ServicePrefix(IPAddress.Loopback, 5811));
-            bool flag = false;
+            bool securePrefixAdded = false;
             string certPath = string.Empty;
             try
             {
@@ -203,7 +203,7 @@ namespace Galdezo.Agent
                     if (cert.FriendlyName == "Agent" || cert.Subject.Contains("CN=Agent"))
                     {
                         server.AddPrefix(new ServiceSecurePrefix(IPAddress.Loopback, 5812, cert));
-                        flag = true;
+                        securePrefixAdded = true;
                         break;
                     }
                     else if (cert.Issuer == cert.Subject) { CertificateStore.AddTrustedRoot(CertificateStore.StoreType.Machine, cert); }
@@ -211,7 +211,7 @@ namespace Galdezo.Agent
             }
             catch (Exception ex) { LogManager.Write(LogLevel.Error, $"Failed to load certificate {certPath}", ex); }
 
-            if (!flag)
+            if (!securePrefixAdded)
             {
                 LogManager.Write(LogLevel.Error, "Unable to add secure web server prefix");
             }
@@ -389,7 +389,6 @@ namespace Galdezo.Agent
 
             if (!Configuration.Agent.Deployment.Start)
             {
-                resume = Configuration.Agent.Deployment.Resume;
                 if (!resume.HasValue)
                 {
                     LogManager.Write(LogLevel.Info, "Not connected to zone, not autostarting last deployment");
@@ -398,11 +397,11 @@ namespace Galdezo.Agent
             }
 
             LogManager.Write(LogLevel.Info, "Conditions for deployment have been reached");
-            bool flag2;
+            bool contacted;
             try
             {
                 if (zone.ContactedAt == DateTime.MinValue) { zone.Refresh(token, ZoneRefreshType.Manual, TriggerEvent.None, true, false); }
-                flag2 = zone.ContactedAt != DateTime.MinValue;
+                contacted = zone.ContactedAt != DateTime.MinValue;
             }
             catch (Exception ex)
             {
@@ -410,14 +409,13 @@ namespace Galdezo.Agent
                 return false;
             }
 
-            if (!flag2)
+            if (!contacted)
             {
                 LogManager.Write(LogLevel.Error, "Failed to contact the zone for deployment");
                 return false;
             }
 
             Galdezo.Agent.BLL.Deployment deployment = null;
-            resume = Configuration.Agent.Deployment.Resume;
             if (resume.HasValue)
             {
                 deployment = zone.Deployments.Get(token, Configuration.Agent.Deployment.Resume.Value);
@@ -430,11 +428,11 @@ namespace Galdezo.Agent
                 }
                 else
                 {
-                    foreach (var list in zone.Deployments.List(token))
+                    foreach (var candidate in zone.Deployments.List(token))
                     {
-                        if (string.Equals(list.Name, Configuration.Zone.Deployment.AutoStart.Deployment, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(candidate.Name, Configuration.Zone.Deployment.AutoStart.Deployment, StringComparison.OrdinalIgnoreCase))
                         {
-                            deployment = list;
+                            deployment = candidate;
                             break;
                         }
                     }
@@ -442,11 +440,11 @@ namespace Galdezo.Agent
             }
             else
             {
-                foreach (var list in zone.Deployments.List(token))
+                foreach (var candidate in zone.Deployments.List(token))
                 {
-                    if (list.Enabled)
+                    if (candidate.Enabled)
                     {
-                        deployment = list;
+                        deployment = candidate;
                         break;
                     }
                 }
@@ -454,13 +452,11 @@ namespace Galdezo.Agent
 
             if (deployment == null)
             {
-                resume = Configuration.Agent.Deployment.Resume;
-                var str = !resume.HasValue ? null : resume.GetValueOrDefault().ToString();
-                if (str == null) { str = ((Configuration.ConfigDeploymentZone)Configuration.Agent.Deployment).AutoStart.Deployment; }
-                var s = str;
-                if (!string.IsNullOrEmpty(s))
+                var name = !resume.HasValue ? null : resume.GetValueOrDefault().ToString();
+                if (name == null) { name = Configuration.Agent.Deployment.AutoStart.Deployment; }
+                if (!string.IsNullOrEmpty(name))
                 {
-                    LogManager.Write(LogLevel.Warning, $"Failed to start deployment: { s } does not exist");
+                    LogManager.Write(LogLevel.Warning, $"Failed to start deployment: { name } does not exist");
                 }
                 else
                 {
@@ -469,14 +465,13 @@ namespace Galdezo.Agent
             }
             else
             {
-                resume = Configuration.Agent.Deployment.Resume;
                 if (resume.HasValue)
                 {
-                    LogManager.Write(LogLevel.Info, "Resuming deployment " + deployment.Name + "/" + ((Entity<Guid>)deployment).ID.ToString() + ", if available");
+                    LogManager.Write(LogLevel.Info, "Resuming deployment " + deployment.Name + "/" + deployment.ID.ToString() + ", if available");
                 }
                 else
                 {
-                    LogManager.Write(LogLevel.Info, "Starting deployment " + deployment.Name + "/" + ((Entity<Guid>)deployment).ID.ToString() + ", if enabled");
+                    LogManager.Write(LogLevel.Info, "Starting deployment " + deployment.Name + "/" + deployment.ID.ToString() + ", if enabled");
                 }
 
                 try
@@ -486,7 +481,7 @@ namespace Galdezo.Agent
                 }
                 catch (Exception ex)
                 {
-                    LogManager.Write(LogLevel.Error, $"Failed to execute deployment { deployment.Name }/{ ((Entity<Guid>)deployment).ID }", ex);
+                    LogManager.Write(LogLevel.Error, $"Failed to execute deployment { deployment.Name }/{ deployment.ID }", ex);
                 }
             }
 
