@@ -48,13 +48,13 @@ internal sealed class WebUiService : Galdezo.WebServer.Service
 	/// </summary>
 	internal void RefreshOfflineUi ()
 	{
-		Galdezo.WebServer.RequestZipContentHandler cch = this._contentRequestHandler as Galdezo.WebServer.RequestZipContentHandler;
-		if (cch != null)
+		Galdezo.WebServer.RequestZipContentHandler contentHandler = this._contentRequestHandler as Galdezo.WebServer.RequestZipContentHandler;
+		if (contentHandler != null)
 		{
-			cch.Reload();
+			contentHandler.Reload();
 
 			// Update agent
-			Galdezo.Agent.BLL.Agent.IsOfflineUIAvailable = cch.Available;
+			Galdezo.Agent.BLL.Agent.IsOfflineUIAvailable = contentHandler.Available;
 		}
 	}
 
@@ -66,20 +66,10 @@ internal sealed class WebUiService : Galdezo.WebServer.Service
 	{
 		String templateResourcesPath = Galdezo.Agent.Config.Configuration.UIPath;
 		if (templateResourcesPath != null)
-		{
-			String zipfile = System.IO.Path.Combine(Galdezo.Agent.Config.Configuration.UIPath, "UI.zip");
-			templateResourcesPath = zipfile;
-		}
-		else
-			templateResourcesPath = null;
+			templateResourcesPath = System.IO.Path.Combine(Galdezo.Agent.Config.Configuration.UIPath, "UI.zip");
 		String offlineResourcesPath = Galdezo.Agent.Config.Configuration.OfflineUIPath;
 		if (offlineResourcesPath != null)
-		{
-			String zipfile = System.IO.Path.Combine(Galdezo.Agent.Config.Configuration.OfflineUIPath, "UI.zip");
-			offlineResourcesPath = zipfile;
-		}
-		else
-			offlineResourcesPath = null;
+			offlineResourcesPath = System.IO.Path.Combine(Galdezo.Agent.Config.Configuration.OfflineUIPath, "UI.zip");
 		if (templateResourcesPath != null && System.IO.Directory.Exists(templateResourcesPath))
 		{
 			Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.DIAGNOSTICS, "[InitializeWorkerThread()] Registering network based Web Content Template URL handler for directory (" + templateResourcesPath);
