@@ -19,7 +19,7 @@ namespace Galdezo.Agent.TaskHandlers
 		private ExecuteContext executeContext;
 		private bool continueOnSkip;
 
-		internal Package Package => cachedPackage ?? (cachedPackage = Context.aix.ait.Get(PackageId, Stage));
+		internal Package Package => cachedPackage ?? (cachedPackage = Context.WorkspaceManager.Packages.Get(PackageId, Stage));
 		internal Guid PackageId                  { get => packageId; private set => packageId = value; }
 		internal PackageStage Stage              { get => stage; private set => stage = value; }
 		internal string StageName                { get => stageName; set => stageName = value; }
@@ -61,7 +61,7 @@ namespace Galdezo.Agent.TaskHandlers
 			var set = new VariableSet(Variables);
 			set.Set($"$package_id", package.ID.ToString());
 			set.Set($"$package_version", package.Version.ToString());
-			set.Set($"$package_temp", Path.Combine(Context.ajh.Get("$local_path"), Guid.NewGuid().ToString()));
+			set.Set($"$package_temp", Path.Combine(Context.ConfigurationManager.Get("$local_path"), Guid.NewGuid().ToString()));
 
 			LogManager.Write(LogLevel.Info, "Starting Repairing package: {0}, {1}, {2} stage: {3}", package.Name, package.ID, package.Version, StageName);
 			if (LogManager.HasLogLevel(LogLevel.Debug))

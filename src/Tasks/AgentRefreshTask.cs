@@ -15,25 +15,22 @@ namespace Galdezo.Agent.Tasks
         private HashSet<Galdezo.API.Server.EventType> events = new HashSet<Galdezo.API.Server.EventType>();
         private Boolean eventsRaised;
 
-        internal AgentRefreshTask(al context, Progress progress = null) : base(context, progress)
+        internal AgentRefreshTask(ZoneContext context, Progress progress = null) : base(context, progress)
         {
         }
 
-        internal override void __naa52cd823b66ae2f51565341()
+        internal override void Handle()
         {
-            Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 59392), new object[]
-            {
-                RefreshType
-            });
+            Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Notice, StringTable.Get("", 59392), RefreshType);
             try
             {
-                al context = uf;
-                aj agent = context.ve;
-                if (RefreshType == (ZoneRefreshType)100 || RefreshType == (ZoneRefreshType)101)
+                ZoneContext context = Context;
+                Zone zone = context.Zone;
+                if (RefreshType == ZoneRefreshType.PongAndStatusRefresh || RefreshType == ZoneRefreshType.PongAndIntroduce)
                 {
-                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 62629));
-                    context.vg.hr();
-                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 61123));
+                    Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Notice, StringTable.Get("", 62629));
+                    context.WorkspaceManager.hr();
+                    Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Notice, StringTable.Get("", 61123));
                 }
                 else
                 {
@@ -44,49 +41,42 @@ namespace Galdezo.Agent.Tasks
                     }
                     try
                     {
-                        agent.nv(context, refreshFlags, null);
+                        zone.Refresh(context, refreshFlags, null);
                     }
                     catch (FaultException ex)
                     {
                         if ((int)ex.Code == 3004)
                         {
-                            if (agent.uu.Equals(Guid.Empty))
+                            if (zone.uu.Equals(Guid.Empty))
                             {
                                 throw;
                             }
-                            Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)3, bl.sh("", 62560));
-                            Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 62629));
-                            context.vg.hr();
-                            Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 61123));
+                            Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Warning, StringTable.Get("", 62560));
+                            Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Notice, StringTable.Get("", 62629));
+                            context.WorkspaceManager.hr();
+                            Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Notice, StringTable.Get("", 61123));
                         }
                         else
                         {
                             throw;
                         }
                     }
-                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 62980));
+                    Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Notice, StringTable.Get("", 62980));
                     lock (Events)
                     {
                         foreach (Galdezo.API.Server.EventType item in Events)
                         {
-                            context.vf.io(item);
+                            context.Rest.Notify(item);
                         }
                         EventsRaised = true;
                     }
-                    Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 62925));
+                    Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Notice, StringTable.Get("", 62925));
                 }
-                Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)5, bl.sh("", 60111), new object[]
-                {
-                    RefreshType
-                });
+                Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Notice, StringTable.Get("", 60111), RefreshType);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Galdezo.Logger.LogManager.Write((Galdezo.Logger.LogLevel)2, bl.sh("", 61621), new object[]
-                {
-                    RefreshType,
-                    ex2
-                });
+                Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Error, StringTable.Get("", 61621), RefreshType, ex);
                 throw;
             }
         }

@@ -7,38 +7,38 @@ namespace Galdezo.Agent.Tasks
 {
     public class PackageIconsTask : TaskHandler
     {
-        internal PackageIconsTask(al context, Progress progress = null) : base(context, progress)
+        internal PackageIconsTask(ZoneContext context, Progress progress = null) : base(context, progress)
         {
         }
 
-        internal override void __naa52cd823b66ae2f51565341()
+        internal override void Handle()
         {
-            if (Configuration.NativeIcons.Primary && !uf.vd)
+            if (Configuration.NativeIcons.Primary && !Context.ClientPreferences)
             {
                 return;
             }
-            ICollection<s> items = uf.vg.hq();
+            ICollection<WorkspaceItem> items = Context.WorkspaceManager.List();
             List<PackageIcon> list = new List<PackageIcon>(items.Count);
-            foreach (s item in items)
+            foreach (WorkspaceItem item in items)
             {
-                if (!item.tr || (!item.uc.ti && !item.uc.tk && !item.uc.tj))
+                if (!item.Enabled || (!item.Icons.Desktop && !item.Icons.Taskbar && !item.Icons.StartMenu))
                 {
                     continue;
                 }
-                string icon = item.ts.HasValue ? uf.ve.vc.co(uf, item.ts.Value) : null;
-                list.Add(new Galdezo.Deploy.PackageIcon(item.tl)
+                string icon = item.ts.HasValue ? Context.Zone.vc.co(Context, item.ts.Value) : null;
+                list.Add(new Galdezo.Deploy.PackageIcon(item.ID)
                 {
-                    Name = item.tp,
+                    Name = item.Name,
                     Icon = icon,
-                    Desktop = item.uc.ti,
-                    StartMenu = item.uc.tj,
-                    TaskBar = item.uc.tk
+                    Desktop = item.Icons.Desktop,
+                    StartMenu = item.Icons.StartMenu,
+                    TaskBar = item.Icons.Taskbar
                 });
             }
             if (list.Count > 0)
             {
                 Shortcut.EnableTaskbarPinSupport();
-                uf.vj.UpdateIcons(list);
+                Context.UserIconManager.UpdateIcons(list);
             }
         }
     }
