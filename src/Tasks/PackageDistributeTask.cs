@@ -26,7 +26,7 @@ namespace Galdezo.Agent.Tasks
 
         internal override void Handle()
         {
-            LogManager.Write(LogLevel.Info, StringTable.Get("", 59163), um, VersionId.HasValue ? VersionId.ToString() : StringTable.Get("", 63418));
+            LogManager.Write(LogLevel.Info, StringTable.Get("", 59163), Tag, VersionId.HasValue ? VersionId.ToString() : StringTable.Get("", 63418));
             Package package = Context.Zone.Packages.Get(Context, PackageId, VersionId);
             if (package.Filter(Context))
             {

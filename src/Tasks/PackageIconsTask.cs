@@ -25,7 +25,7 @@ namespace Galdezo.Agent.Tasks
                 {
                     continue;
                 }
-                string icon = item.ts.HasValue ? Context.Zone.vc.co(Context, item.ts.Value) : null;
+                string icon = item.ts.HasValue ? Context.Zone.Contents.co(Context, item.ts.Value) : null;
                 list.Add(new Galdezo.Deploy.PackageIcon(item.ID)
                 {
                     Name = item.Name,
