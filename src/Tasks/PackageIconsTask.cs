@@ -1,5 +1,5 @@
 using Galdezo.API.Common;
-using Galdezo.Config;
+using Galdezo.Agent.Config;
 using Galdezo.Deploy;
 using System.Collections.Generic;
 

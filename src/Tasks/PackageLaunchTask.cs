@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Galdezo.Cache;
-using Galdezo.Config;
+using Galdezo.Agent.Config;
 using System.IO;
 using Galdezo.Deploy;
 using Galdezo.Logger;
